@@ -109,11 +109,18 @@ namespace CyveTix
             BindSettings();
             ConfigHousekeeping.PruneLegacyEntries(Config, Logger);
             _harmony = new Harmony(GUID);
+            BossBarCap.Apply(_harmony);
+            HealthBarCap.Apply(_harmony);
+            CompassPin.Apply(_harmony);
+            DeathPinCompass.Apply(_harmony);
+            PieceHealthLabel.Apply(_harmony);
+            CenterMessageRoute.Apply(_harmony);
             Logger.LogInfo("CyveTix " + Version + " started.");
         }
 
         private void Update()
         {
+            ShipHealthMeter.Tick();
         }
 
         private ConfigEntry<float> Range(string section, string key, float value, float min, float max, string description) =>

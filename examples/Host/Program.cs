@@ -9,7 +9,8 @@ using UnityEngine;
 
 string dir = AppContext.BaseDirectory;
 Paths.ConfigPath = Path.Combine(dir, "BepInEx", "config");
-string[] plugins = { "CyveTix" };
+StandInWorld.Lay();
+string[] plugins = { "TalmeVik-UI", "CyveTix" };
 Chainloader.Start(plugins.Select(p => Path.Combine(dir, p + ".dll")));
 Frame.Steps(10);
 Console.WriteLine("Config: " + Path.Combine(Paths.ConfigPath, "pelsavex.CyveTix.cfg"));

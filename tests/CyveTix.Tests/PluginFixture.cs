@@ -25,8 +25,9 @@ namespace CyveTix.Tests
             Directory.CreateDirectory(ConfigDir);
             File.WriteAllText(CfgPath, OlderFile);
             Paths.ConfigPath = ConfigDir;
+            StandInWorld.Lay();
             string dir = AppContext.BaseDirectory;
-            Chainloader.Start(new[] { "CyveTix" }.Select(p => Path.Combine(dir, p + ".dll")));
+            Chainloader.Start(new[] { "TalmeVik-UI", "CyveTix" }.Select(p => Path.Combine(dir, p + ".dll")));
             Frame.Step();
         }
     }

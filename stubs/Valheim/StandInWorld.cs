@@ -1,0 +1,68 @@
+// Stand-in only: lays out a small world the way the game has it when a player is in: the GUI
+// canvas with the Hud, EnemyHud and MessageHud, the Minimap, the game's TMP fonts, and the
+// local player. A host or test calls Lay() before the plug-ins start.
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+public static class StandInWorld
+{
+    public static readonly string[] FontNames = { "Valheim-AveriaSansLibre", "Valheim-Norse", "AveriaSansLibre-Bold SDF", "Valheim-Prstartk" };
+    public static GameObject Gui { get; private set; }
+
+    public static void Lay()
+    {
+        foreach (string f in FontNames) new TMP_FontAsset { name = f };
+        TMP_FontAsset font = System.Array.Find(Resources.FindObjectsOfTypeAll<TMP_FontAsset>(), a => a.name == FontNames[0]);
+
+        Gui = new GameObject("GUI", typeof(RectTransform), typeof(Canvas));
+        var gui = (RectTransform)Gui.transform;
+        gui.sizeDelta = new Vector2(Screen.width, Screen.height);
+        gui.anchoredPosition = new Vector2(Screen.width / 2f, Screen.height / 2f);
+
+        var hudGo = Child(gui, "hud", stretch: true);
+        GameObject root = Child(hudGo.transform, "hudroot", stretch: true);
+        var hud = hudGo.gameObject.AddComponent<Hud>();
+        hud.m_rootObject = root;
+        hud.m_hoverName = Child(root.transform, "HoverName").AddComponent<TextMeshProUGUI>();
+        hud.m_hoverName.font = font;
+        GameObject piecehp = Child(root.transform, "piecehp");
+        hud.m_pieceHealthRoot = (RectTransform)piecehp.transform;
+        hud.m_pieceHealthRoot.sizeDelta = new Vector2(200f, 10f);
+        hud.m_pieceHealthRoot.anchoredPosition = new Vector2(0f, -40f);
+        hud.m_pieceHealthBar = Child(piecehp.transform, "bar", stretch: true).AddComponent<Image>();
+        piecehp.SetActive(false);
+        hud.m_shipHudRoot = Child(root.transform, "ShipHud", stretch: true);
+        hud.m_shipWindIndicatorRoot = (RectTransform)Child(hud.m_shipHudRoot.transform, "WindIndicator").transform;
+        hud.m_shipWindIndicatorRoot.sizeDelta = new Vector2(40f, 40f);
+        hud.m_shipWindIndicatorRoot.anchoredPosition = new Vector2(100f, -50f);
+        hud.m_shipHudRoot.SetActive(false);
+
+        var enemy = Child(gui, "EnemyHud", stretch: true).AddComponent<EnemyHud>();
+        enemy.m_hudRoot = Child(enemy.transform, "HudRoot", stretch: true);
+
+        var messages = Child(gui, "MessageHud", stretch: true).AddComponent<MessageHud>();
+        messages.m_messageText = Child(messages.transform, "CenterText").AddComponent<TextMeshProUGUI>();
+        messages.m_messageCenterIcon = Child(messages.transform, "CenterIcon").AddComponent<Image>();
+
+        Child(gui, "Minimap", stretch: true).AddComponent<Minimap>();
+
+        var player = new GameObject("Player").AddComponent<Player>();
+        player.m_name = "Tester";
+        Player.m_localPlayer = player;
+    }
+
+    private static GameObject Child(Transform parent, string name, bool stretch = false)
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(parent, false);
+        if (stretch)
+        {
+            var rt = (RectTransform)go.transform;
+            rt.anchorMin = Vector2.zero;
+            rt.anchorMax = Vector2.one;
+            rt.sizeDelta = Vector2.zero;
+        }
+        return go;
+    }
+}

@@ -1,0 +1,38 @@
+using System;
+using System.Linq;
+using UnityEngine;
+
+namespace CyveTix.Tests
+{
+    // Test helpers over the stand-in world the fixture laid.
+    internal static class World
+    {
+        public static Player Me => Player.m_localPlayer;
+
+        public static T Spawn<T>(string name, float x = 0f) where T : Component
+        {
+            var go = new GameObject(name);
+            go.transform.position = new Vector3(x, 0f, 0f);
+            return go.AddComponent<T>();
+        }
+
+        public static GameObject Find(string name) =>
+            UnityEngine.Object.FindObjectsOfType<Transform>().Concat(Resources.FindObjectsOfTypeAll<Transform>())
+                .Select(t => t.gameObject).FirstOrDefault(g => g.name == name);
+
+        // Sets a setting for the length of a using block.
+        public static IDisposable Set<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value)
+        {
+            T old = entry.Value;
+            entry.Value = value;
+            return new Undo(() => entry.Value = old);
+        }
+
+        private sealed class Undo : IDisposable
+        {
+            private readonly Action _a;
+            public Undo(Action a) { _a = a; }
+            public void Dispose() => _a();
+        }
+    }
+}
