@@ -225,7 +225,7 @@ namespace CyveTix
             // Paging keys still work when no custom layout is active.
             if (!UserOn() || !_haveBase) { HandleKeys(chat); return; }
 
-            RectTransform panel = Panel();
+            RectTransform panel = GetPanel();
             if (panel == null) return;
 
             KeepInput(panel, input);
@@ -347,7 +347,7 @@ namespace CyveTix
             if (_haveBase || _touched) return _haveBase;
 
             Chat chat = Chat.instance;
-            RectTransform panel = Panel();
+            RectTransform panel = GetPanel();
             if (chat == null || chat.m_output == null || panel == null || !SkinHave())
             {
                 _stable = 0;
@@ -392,7 +392,7 @@ namespace CyveTix
         private static void Place()
         {
             Chat chat = Chat.instance;
-            RectTransform panel = Panel();
+            RectTransform panel = GetPanel();
             if (chat == null || chat.m_output == null || panel == null) return;
 
             float extraW = LayoutWidth();
@@ -671,7 +671,7 @@ namespace CyveTix
             if (_rendering || !_touched || !UserOn() || Hidden()) return;
 
             Chat chat = Chat.instance;
-            RectTransform panel = Panel();
+            RectTransform panel = GetPanel();
             if (chat == null || panel == null) return;
 
             _rendering = true;
@@ -857,7 +857,7 @@ namespace CyveTix
             if (sane)
             {
                 WriteTgt(pos, size);
-                RectTransform panel = Panel();
+                RectTransform panel = GetPanel();
                 if (panel != null) { panel.anchoredPosition = pos; panel.sizeDelta = size; }
             }
 
@@ -936,7 +936,7 @@ namespace CyveTix
             }
         }
 
-        private static RectTransform Panel()
+        internal static RectTransform GetPanel()
         {
             try
             {

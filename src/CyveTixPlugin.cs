@@ -115,12 +115,19 @@ namespace CyveTix
             DeathPinCompass.Apply(_harmony);
             PieceHealthLabel.Apply(_harmony);
             CenterMessageRoute.Apply(_harmony);
+            ChatPrefix.Apply(_harmony);
+            ChatShoutText.Apply(_harmony);
+            ChatWindowLayout.Apply(_harmony);
             Logger.LogInfo("CyveTix " + Version + " started.");
         }
 
         private void Update()
         {
             ShipHealthMeter.Tick();
+            ChatBackground.Tick();
+            ChatFont.Tick();
+            ChatPrefix.Tick();
+            ChatWindowLayout.Tick();
         }
 
         private ConfigEntry<float> Range(string section, string key, float value, float min, float max, string description) =>
@@ -133,7 +140,7 @@ namespace CyveTix
             ChatBackgroundOpacity = Range(chat, "ChatBackgroundOpacity", 0.5f, 0f, 1f, "Opacity of the chat window's background.");
             ChatFontSettingOn = Config.Bind(chat, "ChatFontSettingOn", false, "Use the font and size below for the chat text.");
             ChatFontAsset = Config.Bind(chat, "ChatFontAsset", "", "TMP font asset for the chat text; empty keeps the current font.");
-            ChatFontSize = Range(chat, "ChatFontSize", 16f, 6f, 64f, "Chat text size.");
+            ChatFontSize = Range(chat, "ChatFontSize", 16f, ChatFont.MinFontSize, ChatFont.MaxFontSize, "Chat text size.");
             DefaultToShout = Config.Bind(chat, "DefaultToShout", false, "Opening the chat input pre-fills /s.");
             RememberLastUsed = Config.Bind(chat, "RememberLastUsed", false, "Remember whether the last line was a shout or a normal line.");
             AllChatShout = Config.Bind(chat, "AllChatShout", false, "Send every plain line as a shout.");

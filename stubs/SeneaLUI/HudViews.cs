@@ -26,6 +26,7 @@ namespace SeneaLUI.Hud
             BossBars = new BossBarView();
             Compass = new CompassView { Strip = Make(rt, "Compass", new Vector2(0.5f, 1f), new Vector2(600f, 32f), Vector2.zero) };
             Ship = new ShipView(Make(rt, "ShipWind", new Vector2(1f, 1f), new Vector2(48f, 48f), new Vector2(-120f, -200f)));
+            if (Chat.instance != null) ChatSkin.Attach(Chat.instance);
         }
 
         private void OnDestroy() { if (Root == this) { Root = null; Ship = null; } }
@@ -39,6 +40,7 @@ namespace SeneaLUI.Hud
             var c = new Vector3[4];
             Hotbar.GetWorldCorners(c);
             Compass.Place((RectTransform)transform, Scale, Screen.height - c[1].y, c[2].x, c[0].y);
+            if (Chat.instance != null) ChatSkin.Fit(Chat.instance, false);
         }
 
         internal static RectTransform Make(Transform parent, string name, Vector2 anchor, Vector2 size, Vector2 pos)

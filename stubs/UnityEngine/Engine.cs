@@ -31,6 +31,7 @@ namespace UnityEngine
         public static float unscaledTime => time;
         public static float realtimeSinceStartup => time;
         public static double timeAsDouble => time;
+        public static double unscaledTimeAsDouble => time;
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
     }

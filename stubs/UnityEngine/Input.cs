@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's Input: keys and mouse buttons that a host or test presses
-// (Press/Release, stand-in only); "down" lasts until the end of the frame that follows.
+// (Press/Release, stand-in only); "down" and "up" last until the end of the next frame step.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -18,14 +18,15 @@ namespace UnityEngine
     public static class Input
     {
         private static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>(), Down = new HashSet<KeyCode>(), Up = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> Fresh = new HashSet<KeyCode>();
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
 
-        /// <summary>Stand-in only: the key goes down now and counts as pressed this frame and the next.</summary>
-        public static void Press(KeyCode k) { Held.Add(k); Down.Add(k); Fresh.Add(k); }
+        /// <summary>Stand-in only: the key goes down and stays held until Release.</summary>
+        public static void Press(KeyCode k) { Held.Add(k); Down.Add(k); }
         /// <summary>Stand-in only.</summary>
-        public static void Release(KeyCode k) { Held.Remove(k); Up.Add(k); Fresh.Add(k); }
+        public static void Release(KeyCode k) { Held.Remove(k); Up.Add(k); }
+        /// <summary>Stand-in only: pressed and released within the next frame.</summary>
+        public static void Tap(KeyCode k) { Down.Add(k); Up.Add(k); }
 
         public static bool GetKey(KeyCode k) => Held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => Down.Contains(k);
@@ -37,9 +38,8 @@ namespace UnityEngine
 
         internal static void EndFrame()
         {
-            foreach (var k in new List<KeyCode>(Down)) if (!Fresh.Contains(k)) Down.Remove(k);
-            foreach (var k in new List<KeyCode>(Up)) if (!Fresh.Contains(k)) Up.Remove(k);
-            Fresh.Clear();
+            Down.Clear();
+            Up.Clear();
         }
     }
 }

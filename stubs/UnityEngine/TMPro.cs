@@ -93,3 +93,21 @@ namespace UnityEngine
         public Vector3 max => center + extents;
     }
 }
+
+namespace TMPro
+{
+    /// <summary>Stand-in input field: text, caret and focus state.</summary>
+    [RequireComponent(typeof(RectTransform))]
+    public class TMP_InputField : UnityEngine.UI.UIBehaviour
+    {
+        private string _text = "";
+        public string text { get => _text; set { _text = value ?? ""; if (caretPosition > _text.Length) caretPosition = _text.Length; } }
+        public int caretPosition { get; set; }
+        public bool onFocusSelectAll { get; set; } = true;
+        public bool isFocused { get; private set; }
+        public TMP_Text textComponent { get; set; }
+        public UnityEngine.UI.Graphic placeholder { get; set; }
+        public void ActivateInputField() { isFocused = true; if (onFocusSelectAll) caretPosition = text.Length; }
+        public void DeactivateInputField() => isFocused = false;
+    }
+}

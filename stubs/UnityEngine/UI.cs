@@ -180,3 +180,36 @@ namespace UnityEngine.UI
         public Rect uvRect { get; set; } = new Rect(0, 0, 1, 1);
     }
 }
+
+namespace UnityEngine.UI
+{
+    public class RectMask2D : UIBehaviour { }
+}
+
+namespace UnityEngine
+{
+    public static class ColorUtility
+    {
+        public static string ToHtmlStringRGBA(Color c)
+        {
+            Color32 b = c;
+            return b.r.ToString("X2") + b.g.ToString("X2") + b.b.ToString("X2") + b.a.ToString("X2");
+        }
+        public static string ToHtmlStringRGB(Color c) => ToHtmlStringRGBA(c).Substring(0, 6);
+    }
+
+    /// <summary>Stand-in: kept in memory for the process; Save is a no-op.</summary>
+    public static class PlayerPrefs
+    {
+        private static readonly Dictionary<string, object> Values = new Dictionary<string, object>();
+        public static string GetString(string key, string def = "") => Values.TryGetValue(key, out var v) && v is string s ? s : def;
+        public static void SetString(string key, string v) => Values[key] = v;
+        public static int GetInt(string key, int def = 0) => Values.TryGetValue(key, out var v) && v is int i ? i : def;
+        public static void SetInt(string key, int v) => Values[key] = v;
+        public static float GetFloat(string key, float def = 0f) => Values.TryGetValue(key, out var v) && v is float f ? f : def;
+        public static void SetFloat(string key, float v) => Values[key] = v;
+        public static bool HasKey(string key) => Values.ContainsKey(key);
+        public static void DeleteKey(string key) => Values.Remove(key);
+        public static void Save() { }
+    }
+}

@@ -47,6 +47,14 @@ public static class StandInWorld
 
         Child(gui, "Minimap", stretch: true).AddComponent<Minimap>();
 
+        var chat = Child(gui, "Chat", stretch: true).AddComponent<Chat>();
+        chat.m_chatWindow = (RectTransform)Child(chat.transform, "ChatWindow", stretch: true).transform;
+        chat.m_output = Child(chat.m_chatWindow, "Output").AddComponent<TextMeshProUGUI>();
+        chat.m_output.font = font;
+        chat.m_output.fontSize = 16f;
+        chat.m_input = Child(chat.m_chatWindow, "Input").AddComponent<GuiInputField>();
+        chat.m_input.gameObject.SetActive(false);
+
         var player = new GameObject("Player").AddComponent<Player>();
         player.m_name = "Tester";
         Player.m_localPlayer = player;
