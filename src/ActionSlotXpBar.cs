@@ -1024,6 +1024,12 @@ namespace CyveTix
                 Object.Destroy(stray.gameObject);
             }
 
+            // The card left under the previous parent goes too, or it would stay on screen.
+            if (_root != null)
+            {
+                Object.Destroy(_root.gameObject);
+            }
+
             // A skin rebuild destroys our elements with the old HUD without
             // OnDestroy, so the next Ensure must drop the compact latch and
             // the cover latches with the elements.

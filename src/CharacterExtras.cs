@@ -1,11 +1,86 @@
+using System;
+using System.Reflection;
+using HarmonyLib;
+using TMPro;
 using UnityEngine;
 
 namespace CyveTix
 {
-    // Shared helpers for the HUD features: sprites we draw with.
+    // Shared helpers for the HUD features: the player's level and XP from Skills Reworked, the
+    // UI mod's food bar font, and sprites we draw with.
     internal static class CharacterExtras
     {
         private static Sprite _pixel;
+        private static MethodInfo _level, _xp, _required;
+        private static bool _looked;
+
+        private static bool LookupApi()
+        {
+            if (!_looked)
+            {
+                _looked = true;
+                Type api = ModTypes.Find("SkillsReworked", "SkillsReworked.Api.SkillsReworkedApi");
+                if (api != null)
+                {
+                    _level = AccessTools.Method(api, "GetLevel", new[] { typeof(Player) });
+                    _xp = AccessTools.Method(api, "GetXp", new[] { typeof(Player) });
+                    _required = AccessTools.Method(api, "GetXpForNextLevel", new[] { typeof(Player) });
+                }
+            }
+            return _level != null && _xp != null && _required != null;
+        }
+
+        private static float Read(MethodInfo m, Player player)
+        {
+            try
+            {
+                return Convert.ToSingle(m.Invoke(null, new object[] { player }));
+            }
+            catch (Exception)
+            {
+                return -1f;
+            }
+        }
+
+        // The player's level, or -1 when there is no XP data.
+        public static int Level(Player player)
+        {
+            if (player == null || !LookupApi()) return -1;
+            return (int)Read(_level, player);
+        }
+
+        // Progress toward the next level, 0..1.
+        public static float Fraction(Player player)
+        {
+            Xp(player, out float current, out float required);
+            return required > 0f ? Mathf.Clamp01(current / required) : 0f;
+        }
+
+        public static void Xp(Player player, out float current, out float required)
+        {
+            current = 0f;
+            required = 0f;
+            if (player == null || !LookupApi()) return;
+            current = Read(_xp, player);
+            required = Read(_required, player);
+        }
+
+        public static string XpText(float xp)
+        {
+            return Mathf.RoundToInt(xp).ToString();
+        }
+
+        // The font of the UI mod's food bar label, when that bar exists.
+        public static void CopyFoodBarFont(TextMeshProUGUI label)
+        {
+            Hud hud = Hud.instance;
+            Transform root = hud != null && hud.m_rootObject != null ? hud.m_rootObject.transform.Find("SeneaLUI_Hud") : null;
+            Transform food = root != null ? root.Find("Food/fx/vitals/food") : null;
+            TMP_Text source = food != null ? food.GetComponentInChildren<TMP_Text>(true) : null;
+            if (label == null || source == null || source.font == null) return;
+            label.font = source.font;
+            label.fontSharedMaterial = source.fontSharedMaterial;
+        }
 
         // A plain white sprite; Images tint it through their colour.
         public static Sprite PixelSprite()

@@ -1,4 +1,5 @@
 using BepInEx;
+using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
@@ -9,7 +10,7 @@ namespace CyveTix
     // entries no setting owns, then applies each feature's patches; Update ticks the features.
     [BepInPlugin(GUID, "CyveTix", Version)]
     [BepInDependency(UiModGuid, BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("randyknapp.mods.epicloot", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(EpicLootGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("M2Valheim.SkillsReworked", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("M2Valheim.TalentTree", BepInDependency.DependencyFlags.SoftDependency)]
     public class CyveTixPlugin : BaseUnityPlugin
@@ -17,6 +18,7 @@ namespace CyveTix
         public const string GUID = "pelsavex.CyveTix";
         public const string Version = "1.5.81";
         public const string UiModGuid = "TalmeVik.UI";
+        public const string EpicLootGuid = "randyknapp.mods.epicloot";
 
         // Which XP display may draw. The hotbar card is the only one.
         public enum XpBarOwner
@@ -128,6 +130,22 @@ namespace CyveTix
             ChatFont.Tick();
             ChatPrefix.Tick();
             ChatWindowLayout.Tick();
+            ActionSlotXpBar.Tick();
+            PotionCooldown.Tick();
+            if (Chainloader.PluginInfos.ContainsKey(EpicLootGuid))
+                EpicLootAbilitiesLayout.Apply(UiHudRoot());
+        }
+
+        private void OnDestroy()
+        {
+            EpicLootAbilitiesLayout.Restore(UiHudRoot());
+        }
+
+        // The UI mod's HUD root, SeneaLUI_Hud under the game's HUD.
+        private static RectTransform UiHudRoot()
+        {
+            Hud hud = Hud.instance;
+            return hud != null && hud.m_rootObject != null ? hud.m_rootObject.transform.Find("SeneaLUI_Hud") as RectTransform : null;
         }
 
         private ConfigEntry<float> Range(string section, string key, float value, float min, float max, string description) =>

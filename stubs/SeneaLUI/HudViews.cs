@@ -16,6 +16,7 @@ namespace SeneaLUI.Hud
         public BossBarView BossBars;
         public CompassView Compass;
         public RectTransform Hotbar;
+        private static HotbarView _hotbar;
 
         private void Awake()
         {
@@ -27,6 +28,34 @@ namespace SeneaLUI.Hud
             Compass = new CompassView { Strip = Make(rt, "Compass", new Vector2(0.5f, 1f), new Vector2(600f, 32f), Vector2.zero) };
             Ship = new ShipView(Make(rt, "ShipWind", new Vector2(1f, 1f), new Vector2(48f, 48f), new Vector2(-120f, -200f)));
             if (Chat.instance != null) ChatSkin.Attach(Chat.instance);
+            _hotbar = new HotbarView(Hotbar);
+            BuildVitals(rt);
+        }
+
+        // Food gauge, guardian power and the ability row, each under "<Name>/fx/vitals".
+        private static void BuildVitals(RectTransform rt)
+        {
+            RectTransform food = Path(rt, "Food/fx/vitals", new Vector2(160f, 140f));
+            RectTransform gauge = Make(food, "food", new Vector2(0.5f, 0.5f), new Vector2(200f, 24f), Vector2.zero);
+            var label = Make(gauge, "label", new Vector2(0.5f, 0.5f), new Vector2(200f, 24f), Vector2.zero).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+            label.font = System.Array.Find(Resources.FindObjectsOfTypeAll<TMPro.TMP_FontAsset>(), f => f.name == "Valheim-Norse");
+            RectTransform gp = Path(rt, "GuardianPower/fx/vitals", new Vector2(60f, 220f));
+            Make(Make(gp, "gp0", new Vector2(0.5f, 0.5f), new Vector2(48f, 48f), Vector2.zero), "power", new Vector2(0.5f, 0.5f), new Vector2(40f, 40f), Vector2.zero);
+            RectTransform abilities = Path(rt, "Abilities/fx/vitals", new Vector2(600f, 300f));
+            for (int i = 0; i < 3; i++)
+            {
+                var ability = Make(abilities, "ability" + i, new Vector2(0.5f, 0.5f), new Vector2(48f, 48f), new Vector2(0f, i * 60f));
+                Make(ability, "power", new Vector2(0.5f, 0.5f), new Vector2(40f, 40f), Vector2.zero);
+                ability.gameObject.SetActive(false);
+            }
+        }
+
+        private static RectTransform Path(RectTransform root, string path, Vector2 at)
+        {
+            RectTransform t = root;
+            foreach (string part in path.Split('/'))
+                t = Make(t, part, t == root ? Vector2.zero : new Vector2(0.5f, 0.5f), new Vector2(200f, 60f), t == root ? at : Vector2.zero);
+            return t;
         }
 
         private void OnDestroy() { if (Root == this) { Root = null; Ship = null; } }
@@ -35,6 +64,7 @@ namespace SeneaLUI.Hud
         {
             Player p = Player.m_localPlayer;
             Vitals.Tick(p);
+            _hotbar.Tick(p);
             BossBars.Scan(p);
             Ship.Tick(p);
             var c = new Vector3[4];
@@ -52,6 +82,52 @@ namespace SeneaLUI.Hud
             rt.sizeDelta = size;
             rt.anchoredPosition = pos;
             return rt;
+        }
+    }
+
+    /// <summary>One hotbar slot: the item the player holds at its inventory position and its stack count.</summary>
+    public class HotbarSlot : MonoBehaviour
+    {
+        public int Index;
+        public ItemDrop.ItemData Item;
+        public TMPro.TextMeshProUGUI Count;
+    }
+
+    /// <summary>
+    /// The hotbar: the shifted slot row p_rs_slots (keys 1-5) and the action frame (keys 6-8),
+    /// both showing the items of the inventory's first row; the quiver frame is hidden.
+    /// </summary>
+    public class HotbarView
+    {
+        public RectTransform Row;
+        public RectTransform FrameActions;
+        public RectTransform FrameQuiver;
+        public readonly List<HotbarSlot> Slots = new List<HotbarSlot>();
+
+        public HotbarView(RectTransform hotbar)
+        {
+            Row = HudRoot.Make(hotbar, "p_rs_slots", new Vector2(0f, 0.5f), new Vector2(320f, 64f), new Vector2(160f, 0f));
+            FrameActions = HudRoot.Make(hotbar, "actions", new Vector2(1f, 0.5f), new Vector2(192f, 64f), new Vector2(-96f, 0f));
+            FrameQuiver = HudRoot.Make(hotbar, "quiver", new Vector2(1f, 0.5f), new Vector2(64f, 64f), new Vector2(32f, 0f));
+            FrameQuiver.gameObject.SetActive(false);
+            for (int i = 0; i < 8; i++)
+            {
+                RectTransform parent = i < 5 ? Row : FrameActions;
+                int at = i < 5 ? i : i - 5;
+                var slot = HudRoot.Make(parent, "slot" + i, new Vector2(0f, 0.5f), new Vector2(64f, 64f), new Vector2(32f + at * 64f, 0f)).gameObject.AddComponent<HotbarSlot>();
+                slot.Index = i;
+                slot.Count = HudRoot.Make(slot.transform, "count", new Vector2(1f, 0f), new Vector2(30f, 16f), new Vector2(-15f, 8f)).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+                Slots.Add(slot);
+            }
+        }
+
+        public void Tick(Player p)
+        {
+            foreach (var slot in Slots)
+            {
+                slot.Item = p != null ? p.GetInventory().GetItemAt(slot.Index, 0) : null;
+                slot.Count.text = slot.Item != null && slot.Item.m_stack > 1 ? slot.Item.m_stack.ToString() : "";
+            }
         }
     }
 

@@ -96,6 +96,7 @@ namespace UnityEngine
         public Vector2 max => new Vector2(xMax, yMax);
         public Vector2 center => new Vector2(x + width / 2, y + height / 2);
         public Vector2 position => new Vector2(x, y);
+        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
         public bool Contains(Vector2 p) => p.x >= x && p.x < xMax && p.y >= y && p.y < yMax;
         public bool Contains(Vector3 p) => Contains((Vector2)p);
         public bool Overlaps(Rect o) => o.xMax > x && o.x < xMax && o.yMax > y && o.y < yMax;

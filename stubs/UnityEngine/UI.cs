@@ -80,7 +80,12 @@ namespace UnityEngine
 
     public class Shader : Object
     {
+        /// <summary>Stand-in: the properties the shader declares.</summary>
+        public readonly System.Collections.Generic.List<(string Name, Rendering.ShaderPropertyType Type)> Properties = new System.Collections.Generic.List<(string, Rendering.ShaderPropertyType)>();
         public static Shader Find(string name) => new Shader { name = name };
+        public int GetPropertyCount() => Properties.Count;
+        public string GetPropertyName(int i) => Properties[i].Name;
+        public Rendering.ShaderPropertyType GetPropertyType(int i) => Properties[i].Type;
         public static int PropertyToID(string name) => name.GetHashCode();
     }
 
@@ -184,6 +189,22 @@ namespace UnityEngine.UI
 namespace UnityEngine.UI
 {
     public class RectMask2D : UIBehaviour { }
+
+    public class LayoutElement : UIBehaviour
+    {
+        public bool ignoreLayout { get; set; }
+        public float minWidth { get; set; } = -1f;
+        public float minHeight { get; set; } = -1f;
+        public float preferredWidth { get; set; } = -1f;
+        public float preferredHeight { get; set; } = -1f;
+        public float flexibleWidth { get; set; } = -1f;
+        public float flexibleHeight { get; set; } = -1f;
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum ShaderPropertyType { Color = 0, Vector = 1, Float = 2, Range = 3, Texture = 4, Int = 5 }
 }
 
 namespace UnityEngine

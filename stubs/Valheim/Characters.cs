@@ -13,9 +13,13 @@ public class Character : MonoBehaviour
     /// <summary>Stand-in: the current health the game keeps in the character's network object.</summary>
     public float m_currentHealth = 100f;
 
-    protected virtual void Awake() => s_characters.Add(this);
-    protected virtual void OnDestroy() => s_characters.Remove(this);
+    protected SEMan m_seman;
 
+    protected virtual void Awake() { s_characters.Add(this); m_seman = new SEMan(this); }
+    protected virtual void OnDestroy() => s_characters.Remove(this);
+    protected virtual void Update() => m_seman.Update(Time.deltaTime);
+
+    public SEMan GetSEMan() => m_seman;
     public static List<Character> GetAllCharacters() => s_characters;
     public bool IsBoss() => m_boss;
     public BaseAI GetBaseAI() => GetComponent<BaseAI>();
@@ -34,6 +38,9 @@ public class BaseAI : MonoBehaviour
 
 public class Humanoid : Character
 {
+    protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+
+    public Inventory GetInventory() => m_inventory;
 }
 
 public class Player : Humanoid
