@@ -459,7 +459,7 @@ namespace CyveTix
                 // nothing, the icon stays disabled.
                 sp = SeneaLUI.Theme.Icons.Get("backpack")
                     ?? SeneaLUI.Theme.Icons.Get("cape")
-                    ?? SeneaLIcons.Get("cape");
+                    ?? TalmeVikIcons.Get("cape");
             }
             catch { }
             _icon.sprite = sp;

@@ -120,6 +120,12 @@ namespace CyveTix
             ChatPrefix.Apply(_harmony);
             ChatShoutText.Apply(_harmony);
             ChatWindowLayout.Apply(_harmony);
+            BackpackMeshToggle.Apply(_harmony);
+            QuiverMeshToggle.Apply(_harmony);
+            WishboneKeySlot.Apply(_harmony);
+            CraftToolCategory.Apply(_harmony);
+            TipColumnOverflow.Apply(_harmony);
+            TipItemIcon.Apply(_harmony);
             Logger.LogInfo("CyveTix " + Version + " started.");
         }
 
@@ -132,6 +138,9 @@ namespace CyveTix
             ChatWindowLayout.Tick();
             ActionSlotXpBar.Tick();
             PotionCooldown.Tick();
+            BackpackMeshToggle.Tick();
+            QuiverMeshToggle.Tick();
+            WishboneKeySlot.Tick();
             if (Chainloader.PluginInfos.ContainsKey(EpicLootGuid))
                 EpicLootAbilitiesLayout.Apply(UiHudRoot());
         }
@@ -211,9 +220,8 @@ namespace CyveTix
 
             const string inventory = "Inventory";
             WishboneInKeySlot = Config.Bind(inventory, "WishboneInKeySlot", false, "Keep the Wishbone in the key pouch instead of equipping it.");
-            // These two belong to BackpackMeshToggle.ShowBackpackMesh and QuiverMeshToggle.ShowQuiverMesh.
-            Config.Bind(inventory, "ShowBackpackMesh", true, "Show the worn backpack.");
-            Config.Bind(inventory, "ShowQuiverMesh", true, "Show the worn quiver.");
+            BackpackMeshToggle.ShowBackpackMesh = Config.Bind(inventory, "ShowBackpackMesh", true, "Show the worn backpack.");
+            QuiverMeshToggle.ShowQuiverMesh = Config.Bind(inventory, "ShowQuiverMesh", true, "Show the worn quiver.");
 
             const string tips = "Tooltips";
             ItemTipOverflow = Config.Bind(tips, "ItemTipOverflow", ItemTipLeftOverflow.SetThenMagic, "Which sections may join the left tooltip column.");

@@ -15,6 +15,8 @@ namespace SeneaLUI
 
         private static void Build()
         {
+            if (InventoryGui.instance != null && InventoryGui.instance.GetComponentInChildren<Inv.InventoryView>(true) == null)
+                Hud.HudRoot.Make(InventoryGui.instance.transform, "SeneaLUI_Inventory", new Vector2(0.5f, 0.5f), Vector2.zero, Vector2.zero).gameObject.AddComponent<Inv.InventoryView>();
             if (global::Hud.instance == null || Hud.HudRoot.Root != null) return;
             var go = new GameObject("SeneaLUI_Hud", typeof(RectTransform));
             go.transform.SetParent(global::Hud.instance.m_rootObject.transform, false);
@@ -23,6 +25,7 @@ namespace SeneaLUI
             rt.anchorMax = Vector2.one;
             rt.sizeDelta = Vector2.zero;
             go.AddComponent<Hud.HudRoot>();
+            Components.Tooltip.Create(go.transform);
         }
     }
 }

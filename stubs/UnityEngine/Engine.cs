@@ -54,8 +54,8 @@ namespace UnityEngine
             Time.frameCount++;
             BeforeUpdate?.Invoke();
             var behaviours = Object.All<MonoBehaviour>();
-            foreach (var b in behaviours) if (b && b.isActiveAndEnabled) b.Tick();
-            foreach (var b in behaviours) if (b && b.isActiveAndEnabled) b.Late();
+            foreach (var b in behaviours) if (b && b.isActiveAndEnabled) b.RunUpdate();
+            foreach (var b in behaviours) if (b && b.isActiveAndEnabled) b.RunLateUpdate();
             Canvas.RaiseWillRender();
             Input.EndFrame();
         }

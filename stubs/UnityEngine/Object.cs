@@ -113,6 +113,8 @@ namespace UnityEngine
             Collect(transform, includeInactive, list);
             return list.ToArray();
         }
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) =>
+            GetComponentsInChildren<Component>(includeInactive).Where(type.IsInstanceOfType).ToArray();
         private static void Collect<T>(Transform t, bool inactive, List<T> into)
         {
             if (!inactive && !t.gameObject.activeInHierarchy) return;
@@ -163,6 +165,7 @@ namespace UnityEngine
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => gameObject.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         internal override void DestroyNow()
         {
@@ -212,13 +215,13 @@ namespace UnityEngine
             if (_awake && enabled && gameObject.activeInHierarchy) Call("OnDisable");
             if (_awake) Call("OnDestroy");
         }
-        internal void Tick()
+        internal void RunUpdate()
         {
             if (!_started) { _started = true; Call("Start"); }
             if (isActiveAndEnabled) Call("Update");
             foreach (var r in _routines.ToArray()) if (!r.MoveNext()) _routines.Remove(r);
         }
-        internal void Late() => Call("LateUpdate");
+        internal void RunLateUpdate() => Call("LateUpdate");
         internal void Activated(bool on)
         {
             if (on) Wake(); else if (enabled) Call("OnDisable");

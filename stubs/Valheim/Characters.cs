@@ -36,14 +36,14 @@ public class BaseAI : MonoBehaviour
     public void SetAlerted(bool alert) => m_alerted = alert;
 }
 
-public class Humanoid : Character
+public partial class Humanoid : Character
 {
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
 
     public Inventory GetInventory() => m_inventory;
 }
 
-public class Player : Humanoid
+public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();

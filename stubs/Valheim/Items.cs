@@ -22,9 +22,9 @@ public class ItemDrop : MonoBehaviour
 
     public class ItemData
     {
+        public enum ItemType { None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7, Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16, Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24 }
         public class SharedData
         {
-            public enum ItemType { None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7, Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16, Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24 }
 
             public string m_name = "";
             public string m_description = "";
@@ -49,8 +49,8 @@ public class ItemDrop : MonoBehaviour
 
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[0] : null;
         public float GetWeight() => m_shared.m_weight * m_stack;
-        public bool IsEquipable() => m_shared.m_itemType != SharedData.ItemType.Material && m_shared.m_itemType != SharedData.ItemType.Consumable
-            && m_shared.m_itemType != SharedData.ItemType.Trophy && m_shared.m_itemType != SharedData.ItemType.Misc;
+        public bool IsEquipable() => m_shared.m_itemType != ItemType.Material && m_shared.m_itemType != ItemType.Consumable
+            && m_shared.m_itemType != ItemType.Trophy && m_shared.m_itemType != ItemType.Misc;
     }
 }
 
@@ -155,6 +155,7 @@ public class SEMan
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.FirstOrDefault(s => s.NameHash() == nameHash);
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
+    public bool HaveStatusEffect(StatusEffect statusEffect) => statusEffect != null && HaveStatusEffect(statusEffect.NameHash());
 
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
     {

@@ -55,7 +55,16 @@ public static class StandInWorld
         chat.m_input = Child(chat.m_chatWindow, "Input").AddComponent<GuiInputField>();
         chat.m_input.gameObject.SetActive(false);
 
+        var inv = Child(gui, "InventoryGui", stretch: true).AddComponent<InventoryGui>();
+        inv.m_inventoryRoot = Child(inv.transform, "root", stretch: true);
+        inv.m_playerGrid = Child(inv.m_inventoryRoot.transform, "PlayerGrid").AddComponent<InventoryGrid>();
+        inv.m_containerGrid = Child(inv.m_inventoryRoot.transform, "ContainerGrid").AddComponent<InventoryGrid>();
+        inv.m_inventoryRoot.SetActive(false);
+
+        new GameObject("ObjectDB").AddComponent<ObjectDB>();
+
         var player = new GameObject("Player").AddComponent<Player>();
+        player.gameObject.AddComponent<VisEquipment>();
         player.m_name = "Tester";
         Player.m_localPlayer = player;
     }

@@ -1,0 +1,100 @@
+// Stand-in for the game's inventory window: InventoryGui (shown with or without a container,
+// dragging an item, left and right clicks on grid items), InventoryGrid, Container, Recipe and
+// ObjectDB.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Container : MonoBehaviour
+{
+    public string m_name = "Container";
+    public int m_width = 6, m_height = 4;
+    private Inventory m_inventory;
+
+    public Inventory GetInventory() => m_inventory ?? (m_inventory = new Inventory(m_name, null, m_width, m_height));
+}
+
+public class InventoryGrid : MonoBehaviour
+{
+    public enum Modifier { Select, Split, Move, Drop }
+    public Inventory m_inventory;
+
+    public Inventory GetInventory() => m_inventory;
+    public ItemDrop.ItemData GetItem(Vector2i pos) => m_inventory?.GetItemAt(pos.x, pos.y);
+}
+
+public class InventoryGui : MonoBehaviour
+{
+    public static InventoryGui instance;
+    public InventoryGrid m_playerGrid;
+    public InventoryGrid m_containerGrid;
+    public GameObject m_inventoryRoot;
+    private Container m_currentContainer;
+    private GameObject m_dragGo;
+    private ItemDrop.ItemData m_dragItem;
+    private Inventory m_dragInventory;
+    private int m_dragAmount;
+
+    private void Awake() => instance = this;
+
+    public static bool IsVisible() => instance != null && instance.m_inventoryRoot.activeSelf;
+
+    public Container GetCurrentContainer() => m_currentContainer;
+    public ItemDrop.ItemData GetDragItem() => m_dragItem;
+
+    public void Show(Container container, int activeGroup = 1)
+    {
+        m_playerGrid.m_inventory = Player.m_localPlayer.GetInventory();
+        m_currentContainer = container;
+        m_containerGrid.m_inventory = container != null ? container.GetInventory() : null;
+        m_inventoryRoot.SetActive(true);
+    }
+
+    public void Hide()
+    {
+        SetupDragItem(null, null, 0);
+        m_currentContainer = null;
+        m_inventoryRoot.SetActive(false);
+    }
+
+    private void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
+    {
+        if (m_dragGo != null) { Object.Destroy(m_dragGo); m_dragGo = null; }
+        m_dragItem = item;
+        m_dragInventory = inventory;
+        m_dragAmount = amount;
+        if (item != null) m_dragGo = new GameObject("DragItem");
+    }
+
+    // A left click picks the item up, or drops the dragged item on an empty cell.
+    private void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod)
+    {
+        if (m_dragItem != null)
+        {
+            if (item == null && grid.GetInventory().MoveItemToThis(m_dragInventory, m_dragItem, m_dragAmount, pos.x, pos.y))
+                SetupDragItem(null, null, 0);
+            return;
+        }
+        if (item != null) SetupDragItem(item, grid.GetInventory(), item.m_stack);
+    }
+
+    // A right click uses (or equips) the item.
+    private void OnRightClickItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
+    {
+        if (item != null && Player.m_localPlayer != null) Player.m_localPlayer.UseItem(grid.GetInventory(), item, true);
+    }
+}
+
+public class Recipe : ScriptableObject
+{
+    public ItemDrop m_item;
+    public int m_amount = 1;
+}
+
+public class ObjectDB : MonoBehaviour
+{
+    public static ObjectDB instance;
+    public List<GameObject> m_items = new List<GameObject>();
+    public List<Recipe> m_recipes = new List<Recipe>();
+
+    private void Awake() => instance = this;
+}
