@@ -126,6 +126,9 @@ namespace CyveTix
             CraftToolCategory.Apply(_harmony);
             TipColumnOverflow.Apply(_harmony);
             TipItemIcon.Apply(_harmony);
+            TalmeVikRebirthCostHint.Apply(_harmony);
+            RebirthNotice.Apply(_harmony);
+            KillXpNotice.Apply(_harmony);
             Logger.LogInfo("CyveTix " + Version + " started.");
         }
 
@@ -141,6 +144,7 @@ namespace CyveTix
             BackpackMeshToggle.Tick();
             QuiverMeshToggle.Tick();
             WishboneKeySlot.Tick();
+            KillXpNotice.Tick();
             if (Chainloader.PluginInfos.ContainsKey(EpicLootGuid))
                 EpicLootAbilitiesLayout.Apply(UiHudRoot());
         }
@@ -244,6 +248,7 @@ namespace CyveTix
             const string skills = "Skills";
             ShowRebirthCost = Config.Bind(skills, "ShowRebirthCost", true, "Show the rebirth cost beside the skills view's button.");
             ShowRebirthCostInDialog = Config.Bind(skills, "ShowRebirthCostInDialog", true, "Show the rebirth cost in the confirm dialog.");
+            ShowRebirthCost.SettingChanged += (_, _) => TalmeVikRebirthCostHint.OnToggleChanged();
         }
     }
 }

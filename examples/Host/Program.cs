@@ -13,4 +13,4 @@ StandInWorld.Lay();
 string[] plugins = { "TalmeVik-UI", "Chatter", "SkillsReworked", "EpicLoot", "BetterArchery", "AdventureBackpacks", "CyveTix" };
 Chainloader.Start(plugins.Select(p => Path.Combine(dir, p + ".dll")));
 Frame.Steps(10);
-Console.WriteLine("Config: " + Path.Combine(Paths.ConfigPath, "pelsavex.CyveTix.cfg"));
+System.Console.WriteLine("Config: " + Path.Combine(Paths.ConfigPath, "pelsavex.CyveTix.cfg"));

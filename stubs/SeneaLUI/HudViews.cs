@@ -8,7 +8,9 @@ namespace SeneaLUI.Hud
 {
     public class HudRoot : MonoBehaviour
     {
-        public static HudRoot Root { get; private set; }
+        /// <summary>The HUD root's transform, the parent for the UI mod's windows.</summary>
+        public static Transform Root;
+        public static HudRoot Instance { get; private set; }
         public static ShipView Ship { get; private set; }
         /// <summary>The UI mod's UI scale setting.</summary>
         public static float Scale = 1f;
@@ -20,7 +22,8 @@ namespace SeneaLUI.Hud
 
         private void Awake()
         {
-            Root = this;
+            Instance = this;
+            Root = transform;
             var rt = (RectTransform)transform;
             Hotbar = Make(rt, "Hotbar", new Vector2(0.5f, 0f), new Vector2(480f, 64f), new Vector2(0f, 40f));
             Vitals = new VitalsView { Health = new Meter { Rect = Make(rt, "Vitals", new Vector2(0f, 0f), new Vector2(240f, 80f), new Vector2(160f, 60f)) } };
@@ -58,7 +61,7 @@ namespace SeneaLUI.Hud
             return t;
         }
 
-        private void OnDestroy() { if (Root == this) { Root = null; Ship = null; } }
+        private void OnDestroy() { if (Instance == this) { Instance = null; Root = null; Ship = null; } }
 
         private void Update()
         {

@@ -17,7 +17,7 @@ namespace SeneaLUI
         {
             if (InventoryGui.instance != null && InventoryGui.instance.GetComponentInChildren<Inv.InventoryView>(true) == null)
                 Hud.HudRoot.Make(InventoryGui.instance.transform, "SeneaLUI_Inventory", new Vector2(0.5f, 0.5f), Vector2.zero, Vector2.zero).gameObject.AddComponent<Inv.InventoryView>();
-            if (global::Hud.instance == null || Hud.HudRoot.Root != null) return;
+            if (global::Hud.instance == null || Hud.HudRoot.Instance != null) return;
             var go = new GameObject("SeneaLUI_Hud", typeof(RectTransform));
             go.transform.SetParent(global::Hud.instance.m_rootObject.transform, false);
             var rt = (RectTransform)go.transform;

@@ -69,6 +69,7 @@ namespace TMPro
         public float preferredHeight => Lines().Length * fontSize * 1.2f;
         public Vector2 GetPreferredValues() => new Vector2(preferredWidth, preferredHeight);
         public Vector2 GetPreferredValues(string s) { var t = text; text = s; var v = GetPreferredValues(); text = t; return v; }
+        public Vector2 GetPreferredValues(string s, float width, float height) => GetPreferredValues(s);
         public Bounds textBounds => new Bounds(Vector3.zero, new Vector3(preferredWidth, preferredHeight, 0));
         public TMP_TextInfo textInfo => new TMP_TextInfo { lineCount = Lines().Length, characterCount = textLength };
     }

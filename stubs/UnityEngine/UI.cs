@@ -179,6 +179,13 @@ namespace UnityEngine.UI
         public void SetNativeSize() { if (sprite != null) rectTransform.sizeDelta = sprite.rect.size; }
     }
 
+    /// <summary>The legacy uGUI text.</summary>
+    public class Text : MaskableGraphic
+    {
+        public string text { get; set; } = "";
+        public int fontSize { get; set; } = 14;
+    }
+
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }

@@ -4,7 +4,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Character : MonoBehaviour
+public partial class Character : MonoBehaviour
 {
     private static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
@@ -17,7 +17,11 @@ public class Character : MonoBehaviour
 
     protected virtual void Awake() { s_characters.Add(this); m_seman = new SEMan(this); }
     protected virtual void OnDestroy() => s_characters.Remove(this);
-    protected virtual void Update() => m_seman.Update(Time.deltaTime);
+    protected virtual void Update()
+    {
+        m_seman.Update(Time.deltaTime);
+        if (IsDead()) OnDeath();
+    }
 
     public SEMan GetSEMan() => m_seman;
     public static List<Character> GetAllCharacters() => s_characters;
@@ -57,6 +61,7 @@ public partial class Player : Humanoid
     protected override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); }
 
     public static List<Player> GetAllPlayers() => s_players;
+    public override bool IsPlayer() => true;
     public Character GetHoverCreature() => m_hoveringCreature;
     public Piece GetHoveringPiece() => m_hoveringPiece;
     public Ship GetControlledShip() => m_controlledShip;

@@ -21,10 +21,28 @@ public class GuiInputField : TMP_InputField
 {
 }
 
+/// <summary>The game's input layer: keys, and named buttons mapped to keys ("Use" is E).</summary>
 public static class ZInput
 {
+    private static readonly Dictionary<string, KeyCode> Buttons = new Dictionary<string, KeyCode> { { "Use", KeyCode.E } };
+    private static readonly HashSet<string> Reset = new HashSet<string>();
+    private static int _resetFrame = -1;
+
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
+
+    public static bool GetButtonDown(string name)
+    {
+        if (_resetFrame != Time.frameCount) Reset.Clear();
+        return !Reset.Contains(name) && Buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
+    }
+
+    /// <summary>The button counts as not pressed for the rest of this frame.</summary>
+    public static void ResetButtonStatus(string name)
+    {
+        if (_resetFrame != Time.frameCount) { Reset.Clear(); _resetFrame = Time.frameCount; }
+        Reset.Add(name);
+    }
 }
 
 /// <summary>The game's cross-platform preferences, kept in PlayerPrefs here.</summary>

@@ -98,3 +98,36 @@ public class ObjectDB : MonoBehaviour
 
     private void Awake() => instance = this;
 }
+
+/// <summary>The game's developer console.</summary>
+public class Console : Terminal
+{
+    public static Console instance;
+    public GameObject m_chatWindow;
+
+    private void Awake() => instance = this;
+
+    public static bool IsVisible() => instance != null && instance.m_chatWindow != null && instance.m_chatWindow.activeSelf;
+}
+
+/// <summary>The game's text prompt (signs, renaming).</summary>
+public class TextInput : MonoBehaviour
+{
+    public static TextInput instance;
+    public GameObject m_panel;
+
+    private void Awake() => instance = this;
+
+    public static bool IsVisible() => instance != null && instance.m_panel != null && instance.m_panel.activeSelf;
+}
+
+/// <summary>The trader's store window.</summary>
+public class StoreGui : MonoBehaviour
+{
+    public static StoreGui instance;
+    public GameObject m_rootPanel;
+
+    private void Awake() => instance = this;
+
+    public static bool IsVisible() => instance != null && instance.m_rootPanel != null && instance.m_rootPanel.activeSelf;
+}

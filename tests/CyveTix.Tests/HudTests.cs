@@ -30,12 +30,12 @@ namespace CyveTix.Tests
             using (Set(CyveTixPlugin.BossBarShowHiddenCount, true))
             {
                 Frame.Steps(2);
-                var huds = EnemyHud.instance.m_hudRoot.GetComponentsInChildren<TextMeshProUGUI>(true);
+                var huds = EnemyHud.instance.m_hudRoot.GetComponentsInChildren<TextMeshProUGUI>(true).Where(t => t.transform.parent.name == "BossHud").ToArray();
                 var shown = huds.Where(t => t.transform.parent.gameObject.activeSelf).Select(t => t.text).ToArray();
                 Assert.Equal(new[] { "Boss20", "Boss25  (+3)" }, shown.OrderBy(s => s));
                 Assert.Equal(3, huds.Count(t => !t.transform.parent.gameObject.activeSelf));
 
-                BossBarView view = HudRoot.Root.BossBars;
+                BossBarView view = HudRoot.Instance.BossBars;
                 Assert.Equal(new[] { bosses[0], bosses[1] }, view.Wanted);
                 Assert.Equal(3, view.Extra);
             }
@@ -47,7 +47,7 @@ namespace CyveTix.Tests
         [Fact]
         public void VitalBarHeightIsCappedFromForty()
         {
-            VitalsView vitals = HudRoot.Root.Vitals;
+            VitalsView vitals = HudRoot.Instance.Vitals;
             using (Set(CyveTixPlugin.HealthBarMaxHeight, 60f))
             {
                 Frame.Step();
@@ -72,7 +72,7 @@ namespace CyveTix.Tests
             using (Set(CyveTixPlugin.CompassTop, 40f))
             {
                 Frame.Step();
-                CompassView c = HudRoot.Root.Compass;
+                CompassView c = HudRoot.Instance.Compass;
                 Assert.Equal((60f, 0f, 0f), (c.PlacedTop, c.PlacedRight, c.PlacedBottom));
                 Assert.Equal(new Vector2(0f, -60f), c.Strip.anchoredPosition);
             }
@@ -82,7 +82,7 @@ namespace CyveTix.Tests
         [Fact]
         public void DeathPinsAreCheckedAndShownOnTheCompass()
         {
-            CompassView c = HudRoot.Root.Compass;
+            CompassView c = HudRoot.Instance.Compass;
             Minimap.PinData death, other;
             using (Set(CyveTixPlugin.DeathPinOnCompass, true))
             {
