@@ -11,6 +11,7 @@ namespace CyveTix
     internal static class CharacterExtras
     {
         private static Sprite _pixel;
+        private static Sprite _plate;
         private static MethodInfo _level, _xp, _required;
         private static bool _looked;
 
@@ -80,6 +81,23 @@ namespace CyveTix
             if (label == null || source == null || source.font == null) return;
             label.font = source.font;
             label.fontSharedMaterial = source.fontSharedMaterial;
+        }
+
+        // A neutral white panel with a soft one-pixel rim, nine-sliced; Images tint it through
+        // their colour.
+        public static Sprite Plate()
+        {
+            if (_plate) return _plate;
+            var tex = new Texture2D(8, 8, TextureFormat.RGBA32, false);
+            for (int y = 0; y < 8; y++)
+                for (int x = 0; x < 8; x++)
+                {
+                    bool rim = x == 0 || y == 0 || x == 7 || y == 7;
+                    tex.SetPixel(x, y, new Color(1f, 1f, 1f, rim ? 0.85f : 1f));
+                }
+            tex.Apply();
+            _plate = Sprite.Create(tex, new Rect(0f, 0f, 8f, 8f), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect, new Vector4(2f, 2f, 2f, 2f));
+            return _plate;
         }
 
         // A plain white sprite; Images tint it through their colour.

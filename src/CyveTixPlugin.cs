@@ -129,6 +129,7 @@ namespace CyveTix
             TalmeVikRebirthCostHint.Apply(_harmony);
             RebirthNotice.Apply(_harmony);
             KillXpNotice.Apply(_harmony);
+            EpicLootShardWindow.Apply(_harmony);
             Logger.LogInfo("CyveTix " + Version + " started.");
         }
 
@@ -145,6 +146,7 @@ namespace CyveTix
             QuiverMeshToggle.Tick();
             WishboneKeySlot.Tick();
             KillXpNotice.Tick();
+            EpicLootShardWindow.Tick();
             if (Chainloader.PluginInfos.ContainsKey(EpicLootGuid))
                 EpicLootAbilitiesLayout.Apply(UiHudRoot());
         }

@@ -11,6 +11,7 @@ namespace UnityEngine
         internal static void RaiseWillRender() => willRenderCanvases?.Invoke();
 
         public bool overrideSorting { get; set; }
+        public bool pixelPerfect { get; set; }
         public int sortingOrder { get; set; }
         public RenderMode renderMode { get; set; }
         public float scaleFactor { get; set; } = 1f;

@@ -197,6 +197,8 @@ namespace UnityEngine.UI
 {
     public class RectMask2D : UIBehaviour { }
 
+    public class GraphicRaycaster : UIBehaviour { }
+
     public class LayoutElement : UIBehaviour
     {
         public bool ignoreLayout { get; set; }

@@ -45,6 +45,16 @@ public partial class Humanoid : Character
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
 
     public Inventory GetInventory() => m_inventory;
+    /// <summary>Stand-in: the world object the crosshair rests on.</summary>
+    public GameObject m_hovering;
+
+    public GameObject GetHoverObject() => m_hovering;
+}
+
+/// <summary>Things in the world the player can use (chests, doors, beds).</summary>
+public interface Interactable
+{
+    bool Interact(Humanoid user, bool hold, bool alt);
 }
 
 public partial class Player : Humanoid

@@ -13,13 +13,54 @@ public class Container : MonoBehaviour
     public Inventory GetInventory() => m_inventory ?? (m_inventory = new Inventory(m_name, null, m_width, m_height));
 }
 
+/// <summary>A grid of cells showing an inventory; each cell is a button the pointer can rest on.</summary>
 public class InventoryGrid : MonoBehaviour
 {
     public enum Modifier { Select, Split, Move, Drop }
+
+    public class Element
+    {
+        public Vector2i m_pos;
+        public GameObject m_go;
+        public UnityEngine.UI.Button m_button;
+    }
+
     public Inventory m_inventory;
+    public float m_elementSpace = 64f;
+    private readonly List<Element> m_elements = new List<Element>();
 
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetItem(Vector2i pos) => m_inventory?.GetItemAt(pos.x, pos.y);
+
+    private void Update() => UpdateGui();
+
+    // One cell a slot, laid out from the grid's top-left.
+    public void UpdateGui()
+    {
+        int w = m_inventory != null ? m_inventory.GetWidth() : 0, h = m_inventory != null ? m_inventory.GetHeight() : 0;
+        if (m_elements.Count == w * h) return;
+        foreach (var e in m_elements) Object.Destroy(e.m_go);
+        m_elements.Clear();
+        for (int y = 0; y < h; y++)
+            for (int x = 0; x < w; x++)
+            {
+                var go = new GameObject("element (" + x + "," + y + ")", typeof(RectTransform));
+                go.transform.SetParent(transform, false);
+                var rt = (RectTransform)go.transform;
+                rt.anchorMin = rt.anchorMax = new Vector2(0f, 1f);
+                rt.sizeDelta = new Vector2(m_elementSpace, m_elementSpace);
+                rt.anchoredPosition = new Vector2((x + 0.5f) * m_elementSpace, -(y + 0.5f) * m_elementSpace);
+                m_elements.Add(new Element { m_pos = new Vector2i(x, y), m_go = go, m_button = go.AddComponent<UnityEngine.UI.Button>() });
+            }
+    }
+
+    /// <summary>The cell under the mouse pointer.</summary>
+    public Element GetHoveredElement()
+    {
+        foreach (var e in m_elements)
+            if (e.m_go.activeInHierarchy && RectTransformUtility.RectangleContainsScreenPoint((RectTransform)e.m_go.transform, Input.mousePosition)) return e;
+        return null;
+    }
 }
 
 public class InventoryGui : MonoBehaviour
