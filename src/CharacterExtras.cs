@@ -100,6 +100,18 @@ namespace CyveTix
             return _plate;
         }
 
+        private static readonly Color CraftFillFallback = new Color(0.13f, 0.11f, 0.09f, 0.9f);
+
+        // The inner fill colour of the game's crafting panel (its "bkg" image), or a dark brown
+        // while the inventory window is not built.
+        public static Color CraftPanelInnerFill()
+        {
+            InventoryGui gui = InventoryGui.instance;
+            Transform bkg = gui != null && gui.m_crafting != null ? gui.m_crafting.Find("bkg") : null;
+            UnityEngine.UI.Image image = bkg != null ? bkg.GetComponent<UnityEngine.UI.Image>() : null;
+            return image != null ? image.color : CraftFillFallback;
+        }
+
         // A plain white sprite; Images tint it through their colour.
         public static Sprite PixelSprite()
         {

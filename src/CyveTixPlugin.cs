@@ -13,6 +13,7 @@ namespace CyveTix
     [BepInDependency(EpicLootGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("M2Valheim.SkillsReworked", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("M2Valheim.TalentTree", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("PassivePowers", BepInDependency.DependencyFlags.SoftDependency)]
     public class CyveTixPlugin : BaseUnityPlugin
     {
         public const string GUID = "pelsavex.CyveTix";
@@ -130,6 +131,7 @@ namespace CyveTix
             RebirthNotice.Apply(_harmony);
             KillXpNotice.Apply(_harmony);
             EpicLootShardWindow.Apply(_harmony);
+            StatsWindow.Apply(_harmony);
             Logger.LogInfo("CyveTix " + Version + " started.");
         }
 
@@ -147,6 +149,7 @@ namespace CyveTix
             WishboneKeySlot.Tick();
             KillXpNotice.Tick();
             EpicLootShardWindow.Tick();
+            StatsWindow.Tick();
             if (Chainloader.PluginInfos.ContainsKey(EpicLootGuid))
                 EpicLootAbilitiesLayout.Apply(UiHudRoot());
         }

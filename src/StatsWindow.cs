@@ -838,7 +838,7 @@ namespace CyveTix
                     if (label == null) return false;
                     var iconTr = labelGroup.Find("icon");
                     if (iconTr == null || iconTr.Find("g") == null) return false;
-                    // Section headers built without an icon (SeneaLIcons.Get returned null) or
+                    // Section headers built without an icon (TalmeVikIcons.Get returned null) or
                     // with a different SectionIconPx fail here, so such a list is rebuilt on every
                     // refresh.
                     if (!(iconTr is RectTransform iconSizeRt) || Mathf.Abs(iconSizeRt.sizeDelta.x - SectionIconPx) > 0.5f) return false;
@@ -1036,10 +1036,10 @@ namespace CyveTix
                 label.color = SectionTitleColor;
                 label.alignment = TextAlignmentOptions.Left;
                 label.textWrappingMode = TextWrappingModes.NoWrap;
-                var labelLe = labelGo.AddComponent<LayoutElement>();
-                labelLe.flexibleWidth = 0f;
-                labelLe.preferredHeight = 22f;
-                labelLe.minHeight = 20f;
+                var headingLe = labelGo.AddComponent<LayoutElement>();
+                headingLe.flexibleWidth = 0f;
+                headingLe.preferredHeight = 22f;
+                headingLe.minHeight = 20f;
                 ApplyBodyFont(label);
                 return;
             }
@@ -1127,7 +1127,7 @@ namespace CyveTix
 
         private static void AddSectionIcon(Transform parent, string iconName)
         {
-            var sprite = SeneaLIcons.Get(iconName);
+            var sprite = TalmeVikIcons.Get(iconName);
             // Without a sprite no icon child is made, and the heading is centred alone.
             if (sprite == null) return;
 

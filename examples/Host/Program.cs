@@ -10,7 +10,7 @@ using UnityEngine;
 string dir = AppContext.BaseDirectory;
 Paths.ConfigPath = Path.Combine(dir, "BepInEx", "config");
 StandInWorld.Lay();
-string[] plugins = { "TalmeVik-UI", "Chatter", "SkillsReworked", "EpicLoot", "BetterArchery", "AdventureBackpacks", "CyveTix" };
+string[] plugins = { "TalmeVik-UI", "Chatter", "SkillsReworked", "EpicLoot", "BetterArchery", "AdventureBackpacks", "TalentTree", "PassivePowers", "CyveTix" };
 Chainloader.Start(plugins.Select(p => Path.Combine(dir, p + ".dll")));
 Frame.Steps(10);
 System.Console.WriteLine("Config: " + Path.Combine(Paths.ConfigPath, "pelsavex.CyveTix.cfg"));

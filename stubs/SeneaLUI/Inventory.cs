@@ -19,6 +19,7 @@ namespace SeneaLUI.Inv
             var foot = Hud.HudRoot.Make(_panel.transform, "Foot", new Vector2(0f, 0f), new Vector2(900f, 40f), new Vector2(450f, 20f));
             _quiverTitle = Label(foot, "QuiverTitle", "Quiver");
             _container = Hud.HudRoot.Make(_panel.transform, "Container", new Vector2(1f, 1f), new Vector2(400f, 300f), new Vector2(-200f, -150f)).gameObject.AddComponent<ContainerView>();
+            Hud.HudRoot.Make(_panel.transform, "Tabs", new Vector2(0f, 1f), new Vector2(600f, 48f), new Vector2(300f, -24f)).gameObject.AddComponent<TabsView>();
             Hud.HudRoot.Make(_panel.transform, "Skills", new Vector2(0f, 1f), new Vector2(600f, 400f), new Vector2(300f, -200f)).gameObject.AddComponent<SkillsView>();
             _panel.SetActive(false);
         }

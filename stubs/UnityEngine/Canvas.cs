@@ -36,7 +36,7 @@ namespace UnityEngine
         public static int height { get; set; } = 1080;
     }
 
-    public class Camera : Behaviour
+    public partial class Camera : Behaviour
     {
         public static Camera main { get; set; }
     }

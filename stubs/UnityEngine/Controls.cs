@@ -51,5 +51,8 @@ namespace UnityEngine
     }
 
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { }
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public bool updateWhenOffscreen { get; set; }
+    }
 }

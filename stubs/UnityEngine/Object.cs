@@ -39,6 +39,46 @@ namespace UnityEngine
 
         internal virtual void DestroyNow() { Destroyed = true; Live.Remove(this); }
 
+        /// <summary>
+        /// A copy of the object with its children and components, their fields copied. The
+        /// stand-in keeps prefabs as inactive objects, so the copy is made active.
+        /// </summary>
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation, Transform parent)
+        {
+            GameObject copy = Copy(original, parent);
+            copy.transform.position = position;
+            copy.transform.rotation = rotation;
+            copy.SetActive(true);
+            return copy;
+        }
+        public static GameObject Instantiate(GameObject original) => Instantiate(original, original.transform.position, Quaternion.identity, null);
+
+        private static GameObject Copy(GameObject original, Transform parent)
+        {
+            var copy = new GameObject(original.name + (parent == null || original.transform.parent == null ? "(Clone)" : ""));
+            copy.SetActive(false);
+            if (original.transform is RectTransform) copy.AddComponent<RectTransform>();
+            copy.transform.SetParent(parent, false);
+            copy.transform.localPosition = original.transform.localPosition;
+            copy.transform.localScale = original.transform.localScale;
+            copy.layer = original.layer;
+            foreach (var c in original.Components)
+            {
+                if (c is Transform) continue;
+                Component n = copy.GetComponent(c.GetType()) ?? copy.AddComponent(c.GetType());
+                for (var t = c.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != null; t = t.BaseType)
+                    foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if (!f.IsInitOnly) f.SetValue(n, f.GetValue(c));
+                if (c is Behaviour b) ((Behaviour)n).enabled = b.enabled;
+            }
+            foreach (var child in original.transform.Children.ToArray())
+            {
+                GameObject cc = Copy(child.gameObject, copy.transform);
+                cc.SetActive(child.gameObject.activeSelf);
+            }
+            return copy;
+        }
+
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object =>
             Live.OfType<T>().Where(o => !(o is Component c) || c.gameObject.activeInHierarchy).ToArray();

@@ -24,7 +24,7 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
     }
 
-    public class Texture2D : Texture
+    public partial class Texture2D : Texture
     {
         private Color32[] _pixels;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
@@ -40,6 +40,7 @@ namespace UnityEngine
         public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
         public Color[] GetPixels() => _pixels.Select(p => (Color)p).ToArray();
         public void Apply() { }
+        public void LoadRawTextureData(byte[] data) => LoadRawData(data);
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         public bool Reinitialize(int w, int h) { width = w; height = h; _pixels = new Color32[w * h]; return true; }
@@ -87,6 +88,9 @@ namespace UnityEngine
         public string GetPropertyName(int i) => Properties[i].Name;
         public Rendering.ShaderPropertyType GetPropertyType(int i) => Properties[i].Type;
         public static int PropertyToID(string name) => name.GetHashCode();
+        private static readonly System.Collections.Generic.Dictionary<int, float> Globals = new System.Collections.Generic.Dictionary<int, float>();
+        public static float GetGlobalFloat(int id) => Globals.TryGetValue(id, out var v) ? v : 0f;
+        public static void SetGlobalFloat(int id, float v) => Globals[id] = v;
     }
 
     public class Material : Object
@@ -135,6 +139,7 @@ namespace UnityEngine
 
 namespace UnityEngine.UI
 {
+    [RequireComponent(typeof(RectTransform))]
     public abstract class UIBehaviour : MonoBehaviour { }
 
     [RequireComponent(typeof(RectTransform))]

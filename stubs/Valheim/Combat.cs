@@ -80,6 +80,14 @@ public class Localization
 
     public string Localize(string text) =>
         text == null ? null : Regex.Replace(text, @"\$([A-Za-z0-9_]+)", m => m_translations.TryGetValue(m.Groups[1].Value, out var w) ? w : m.Value);
+
+    /// <summary>Localizes, then puts the words in place of $1, $2, ...</summary>
+    public string Localize(string text, params string[] words)
+    {
+        string s = Localize(text);
+        for (int i = 0; i < words.Length; i++) s = s.Replace("$" + (i + 1), words[i]);
+        return s;
+    }
 }
 
 public partial class Character

@@ -111,7 +111,7 @@ public partial class Player
     public void RemoveEquipAction(ItemDrop.ItemData item) => m_equipQueue.Remove(item);
 }
 
-public class VisEquipment : MonoBehaviour
+public partial class VisEquipment : MonoBehaviour
 {
     private string m_shoulderItem = "";
     private string m_utilityItem = "";

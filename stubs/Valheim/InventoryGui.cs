@@ -69,6 +69,7 @@ public class InventoryGui : MonoBehaviour
     public InventoryGrid m_playerGrid;
     public InventoryGrid m_containerGrid;
     public GameObject m_inventoryRoot;
+    public RectTransform m_crafting;
     private Container m_currentContainer;
     private GameObject m_dragGo;
     private ItemDrop.ItemData m_dragItem;
@@ -131,7 +132,7 @@ public class Recipe : ScriptableObject
     public int m_amount = 1;
 }
 
-public class ObjectDB : MonoBehaviour
+public partial class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();

@@ -16,11 +16,11 @@ public struct Vector2i
     public override string ToString() => "(" + x + ", " + y + ")";
 }
 
-public class ItemDrop : MonoBehaviour
+public partial class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
-    public class ItemData
+    public partial class ItemData
     {
         public enum ItemType { None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7, Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16, Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24 }
         public class SharedData
@@ -37,6 +37,10 @@ public class ItemDrop : MonoBehaviour
             public StatusEffect m_consumeStatusEffect;
             public StatusEffect m_equipStatusEffect;
             public StatusEffect m_setStatusEffect;
+            public float m_foodRegen;
+            public float m_foodBurnTime = 1200f;
+            public float m_movementModifier;
+            public float m_eitrRegenModifier;
             public string m_setName = "";
         }
 
@@ -56,10 +60,10 @@ public class ItemDrop : MonoBehaviour
 
 public class Skills : MonoBehaviour
 {
-    public enum SkillType { None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8, ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14, Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Cooking = 105, Farming = 106, Crafting = 107, Ride = 110, All = 999 }
+    public enum SkillType { None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8, ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14, Dodge = 15, Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Cooking = 105, Farming = 106, Crafting = 107, Ride = 110, All = 999 }
 }
 
-public class Inventory
+public partial class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     private readonly string m_name;
@@ -101,7 +105,7 @@ public class Inventory
     }
 }
 
-public class StatusEffect : ScriptableObject
+public partial class StatusEffect : ScriptableObject
 {
     public string m_name = "";
     public string m_tooltip = "";
@@ -145,7 +149,7 @@ public static class StringExtensionMethods
     }
 }
 
-public class SEMan
+public partial class SEMan
 {
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
     private readonly Character m_character;

@@ -59,14 +59,45 @@ public static class StandInWorld
         inv.m_inventoryRoot = Child(inv.transform, "root", stretch: true);
         inv.m_playerGrid = Child(inv.m_inventoryRoot.transform, "PlayerGrid").AddComponent<InventoryGrid>();
         inv.m_containerGrid = Child(inv.m_inventoryRoot.transform, "ContainerGrid").AddComponent<InventoryGrid>();
+        inv.m_crafting = (RectTransform)Child(inv.m_inventoryRoot.transform, "Crafting").transform;
+        Child(inv.m_crafting, "bkg", stretch: true).AddComponent<Image>().color = new Color(0.2f, 0.17f, 0.13f, 0.92f);
+        GameObject tabs = Child(inv.m_inventoryRoot.transform, "tabs");
+        Child(tabs.transform, "gear");
+        GameObject orn = Child(tabs.transform, "orn");
+        Child(orn.transform, "t").AddComponent<TextMeshProUGUI>().font = System.Array.Find(Resources.FindObjectsOfTypeAll<TMP_FontAsset>(), a => a.name == "Valheim-Norse");
         inv.m_inventoryRoot.SetActive(false);
 
         new GameObject("ObjectDB").AddComponent<ObjectDB>();
+        new GameObject("ZNet").AddComponent<ZNet>();
+        new GameObject("EnvMan").AddComponent<EnvMan>().m_dirLight = new GameObject("Sun").AddComponent<Light>();
+        new GameObject("Game").AddComponent<Game>().m_playerPrefab = PlayerPrefab();
+        Steamworks.SteamAPI.Init();
 
         var player = new GameObject("Player").AddComponent<Player>();
         player.gameObject.AddComponent<VisEquipment>();
         player.m_name = "Tester";
         Player.m_localPlayer = player;
+    }
+
+    // The player prefab as the game keeps it: not in the world (inactive), with its equipment
+    // visuals and an animated rig whose head bone the camera can aim at.
+    private static GameObject PlayerPrefab()
+    {
+        var prefab = new GameObject("Player");
+        prefab.SetActive(false);
+        prefab.AddComponent<Player>();
+        prefab.AddComponent<VisEquipment>();
+        prefab.AddComponent<Rigidbody>();
+        var visual = new GameObject("Visual");
+        visual.transform.SetParent(prefab.transform, false);
+        visual.AddComponent<Animator>();
+        visual.AddComponent<CharacterAnimEvent>();
+        var head = new GameObject("Head");
+        head.transform.SetParent(visual.transform, false);
+        head.transform.localPosition = new Vector3(0f, 1.7f, 0f);
+        new GameObject("body").transform.SetParent(visual.transform, false);
+        visual.transform.Find("body").gameObject.AddComponent<SkinnedMeshRenderer>();
+        return prefab;
     }
 
     private static GameObject Child(Transform parent, string name, bool stretch = false)

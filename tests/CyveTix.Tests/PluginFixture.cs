@@ -27,7 +27,7 @@ namespace CyveTix.Tests
             Paths.ConfigPath = ConfigDir;
             StandInWorld.Lay();
             string dir = AppContext.BaseDirectory;
-            Chainloader.Start(new[] { "TalmeVik-UI", "Chatter", "SkillsReworked", "EpicLoot", "BetterArchery", "AdventureBackpacks", "CyveTix" }.Select(p => Path.Combine(dir, p + ".dll")));
+            Chainloader.Start(new[] { "TalmeVik-UI", "Chatter", "SkillsReworked", "EpicLoot", "BetterArchery", "AdventureBackpacks", "TalentTree", "PassivePowers", "CyveTix" }.Select(p => Path.Combine(dir, p + ".dll")));
             Frame.Step();
         }
     }
