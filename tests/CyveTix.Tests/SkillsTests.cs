@@ -148,6 +148,14 @@ namespace CyveTix.Tests
                 MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft, "Greydwarf slain 100%");
                 Frame.Steps(10);
                 Assert.Equal("Greydwarf slain 100%  +3.4 XP", queue.Single().m_text);
+
+                queue.Clear();
+                g = Greydwarf();
+                Hit(g, Me, 40f);
+                Frame.Step();
+                MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft, "Combo 150%");
+                Frame.Steps(10);
+                Assert.Equal(new[] { "Combo 150%", "Greydwarf  100%  +3.4 XP" }, queue.Select(m => m.m_text));
             }
             queue.Clear();
             Object.Destroy(wolf.gameObject);
