@@ -74,8 +74,7 @@ namespace CyveTix
         // The font of the UI mod's food bar label, when that bar exists.
         public static void CopyFoodBarFont(TextMeshProUGUI label)
         {
-            Hud hud = Hud.instance;
-            Transform root = hud != null && hud.m_rootObject != null ? hud.m_rootObject.transform.Find("SeneaLUI_Hud") : null;
+            Transform root = HudLayout.UiRoot;
             Transform food = root != null ? root.Find("Food/fx/vitals/food") : null;
             TMP_Text source = food != null ? food.GetComponentInChildren<TMP_Text>(true) : null;
             if (label == null || source == null || source.font == null) return;

@@ -151,19 +151,12 @@ namespace CyveTix
             EpicLootShardWindow.Tick();
             StatsWindow.Tick();
             if (Chainloader.PluginInfos.ContainsKey(EpicLootGuid))
-                EpicLootAbilitiesLayout.Apply(UiHudRoot());
+                EpicLootAbilitiesLayout.Apply(HudLayout.UiRoot);
         }
 
         private void OnDestroy()
         {
-            EpicLootAbilitiesLayout.Restore(UiHudRoot());
-        }
-
-        // The UI mod's HUD root, SeneaLUI_Hud under the game's HUD.
-        private static RectTransform UiHudRoot()
-        {
-            Hud hud = Hud.instance;
-            return hud != null && hud.m_rootObject != null ? hud.m_rootObject.transform.Find("SeneaLUI_Hud") as RectTransform : null;
+            EpicLootAbilitiesLayout.Restore(HudLayout.UiRoot);
         }
 
         private ConfigEntry<float> Range(string section, string key, float value, float min, float max, string description) =>

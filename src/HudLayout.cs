@@ -7,13 +7,22 @@ namespace CyveTix
     {
         private static readonly Vector3[] Corners = new Vector3[4];
 
+        // The UI mod's HUD root, SeneaLUI_Hud under the game's HUD, or null while it is absent.
+        public static RectTransform UiRoot
+        {
+            get
+            {
+                Hud hud = Hud.instance;
+                return hud != null && hud.m_rootObject != null ? hud.m_rootObject.transform.Find("SeneaLUI_Hud") as RectTransform : null;
+            }
+        }
+
         // The UI mod's shifted hotbar slot row, or null while its HUD is absent.
         public static RectTransform HotbarShift
         {
             get
             {
-                Hud hud = Hud.instance;
-                Transform root = hud != null && hud.m_rootObject != null ? hud.m_rootObject.transform.Find("SeneaLUI_Hud") : null;
+                RectTransform root = UiRoot;
                 return root != null ? FindDeep(root, "p_rs_slots") as RectTransform : null;
             }
         }
