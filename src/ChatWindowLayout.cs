@@ -76,6 +76,9 @@ namespace CyveTix
         // True once our written position has been put on the panel.
         private static bool _touched;
 
+        // True while HideChat has the panel hidden.
+        private static bool _hidden;
+
         // Offset and size the user last asked for.
         private static Vector2 _lastOffset;
         private static Vector2 _lastDelta;
@@ -171,7 +174,11 @@ namespace CyveTix
         /// <summary> Recompute after a config change. </summary>
         public static void Tick()
         {
-            if (!_bound || Hidden()) return;
+            if (!_bound) return;
+            // The panel is hidden while HideChat is on and shown again once it is off.
+            RectTransform shown = GetPanel();
+            if (shown != null && _hidden != Hidden()) { shown.gameObject.SetActive(_hidden); _hidden = !_hidden; }
+            if (Hidden()) return;
 
             if (!UserOn())
             {

@@ -76,6 +76,10 @@ namespace CyveTix.Tests
                 Open();
                 Assert.Equal(("/s ", 3), (Chat.m_input.text, Chat.m_input.caretPosition));
                 Assert.Equal("Shout...", panel.Placeholder);
+                using (Set(CyveTixPlugin.ShoutKeepsCapitalization, true)) Send("both on");
+                Assert.EndsWith("<color=#FFEB04FF>BOTH ON</color>", Buffer.Last());
+                Close();
+                Open();
 
                 int lines = Buffer.Count;
                 Input.Tap(KeyCode.Return);
@@ -91,6 +95,8 @@ namespace CyveTix.Tests
                 Open();
                 Assert.Equal("", Chat.m_input.text);
                 Assert.Equal("Say...", panel.Placeholder);
+                Send("both on");
+                Assert.Equal((Talker.Type.Normal, "both on"), (Chat.m_worldTexts.Last().m_type, Chat.m_worldTexts.Last().m_text));
                 Send("/s back");
                 Close();
             }
@@ -198,7 +204,13 @@ namespace CyveTix.Tests
                 Assert.Equal(ChatSkin.DefaultPos + new Vector2(84f, -88f), Panel().anchoredPosition);
                 Assert.Equal(ChatSkin.DefaultSize + new Vector2(-88f, -9f), Panel().sizeDelta);
             }
+            using (Set(CyveTixPlugin.HideChat, true))
+            {
+                Frame.Step();
+                Assert.False(Panel().gameObject.activeSelf);
+            }
             Frame.Step();
+            Assert.True(Panel().gameObject.activeSelf);
         }
     }
 }
