@@ -201,7 +201,7 @@ namespace CyveTix
             ShowPieceHealthSize = Range(hud, "ShowPieceHealthSize", 14f, 8f, 32f, "Text size of the piece health.");
             ShowPieceHealthPercentSize = Range(hud, "ShowPieceHealthPercentSize", 14f, 8f, 32f, "Text size of the piece health percent.");
             PotionCooldowns = Config.Bind(hud, "PotionCooldowns", true, "Show potion cooldowns on hotbar slots.");
-            PotionCooldownDimOpacity = Range(hud, "PotionCooldownDimOpacity", 0.6f, 0f, 1f, "Opacity of the dim over a slot on cooldown.");
+            PotionCooldownDimOpacity = Range(hud, "PotionCooldownDimOpacity", 0.55f, 0f, 1f, "Opacity of the dim over a slot on cooldown.");
             ShowKillXp = Config.Bind(hud, "ShowKillXp", false, "Show the XP a kill gave.");
 
             const string xp = "XP Bar";

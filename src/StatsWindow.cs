@@ -968,9 +968,9 @@ namespace CyveTix
         {
             if (_portrait == null || tex == null) return;
             // A previously shown texture is destroyed when replaced, unless it is the same object
-            // or is named SeneaL_CharPortrait. Textures passed in under any other name become
+            // or is named TalmeVik_CharPortrait. Textures passed in under any other name become
             // owned by this window.
-            if (_portraitTex != null && _portraitTex != tex && _portraitTex.name != "SeneaL_CharPortrait")
+            if (_portraitTex != null && _portraitTex != tex && _portraitTex.name != "TalmeVik_CharPortrait")
                 UnityEngine.Object.Destroy(_portraitTex);
             _portraitTex = tex;
             _portrait.texture = tex;

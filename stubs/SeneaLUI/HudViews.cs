@@ -98,7 +98,8 @@ namespace SeneaLUI.Hud
 
     /// <summary>
     /// The hotbar: the shifted slot row p_rs_slots (keys 1-5) and the action frame (keys 6-8),
-    /// both showing the items of the inventory's first row; the quiver frame is hidden.
+    /// both showing the items of the inventory's first row; the quiver frame is hidden. Slots are
+    /// anchored at their frame's centre.
     /// </summary>
     public class HotbarView
     {
@@ -117,7 +118,7 @@ namespace SeneaLUI.Hud
             {
                 RectTransform parent = i < 5 ? Row : FrameActions;
                 int at = i < 5 ? i : i - 5;
-                var slot = HudRoot.Make(parent, "slot" + i, new Vector2(0f, 0.5f), new Vector2(64f, 64f), new Vector2(32f + at * 64f, 0f)).gameObject.AddComponent<HotbarSlot>();
+                var slot = HudRoot.Make(parent, "slot" + i, new Vector2(0.5f, 0.5f), new Vector2(64f, 64f), new Vector2(32f + at * 64f - parent.sizeDelta.x / 2f, 0f)).gameObject.AddComponent<HotbarSlot>();
                 slot.Index = i;
                 slot.Count = HudRoot.Make(slot.transform, "count", new Vector2(1f, 0f), new Vector2(30f, 16f), new Vector2(-15f, 8f)).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
                 Slots.Add(slot);

@@ -77,7 +77,12 @@ public partial class Humanoid
         if (vis == null) return;
         vis.SetShoulderItem(m_shoulderItem != null && m_shoulderItem.m_dropPrefab != null ? m_shoulderItem.m_dropPrefab.name : "", 0);
         vis.SetUtilityItem(m_utilityItem != null && m_utilityItem.m_dropPrefab != null ? m_utilityItem.m_dropPrefab.name : "");
+        vis.SetHelmetItem(WornHash(m_helmetItem));
+        vis.SetChestItem(WornHash(m_chestItem));
     }
+
+    private static int WornHash(ItemDrop.ItemData item) =>
+        item != null && item.m_dropPrefab != null ? item.m_dropPrefab.name.GetStableHashCode() : 0;
 }
 
 public partial class Player

@@ -1,5 +1,5 @@
 // Stand-in for the game's player statistics and the objects the stats window and portrait read:
-// stamina, eitr and their regen, armor, carry weight, skills, foods, the guardian power, status
+// stamina, eitr and their regen, armor, carry weight, skills, foods counting down, the guardian power, status
 // effect regen modifiers, the player's look (model, skin and hair colour, worn item hashes), the
 // network singletons (ZNet, ZNetView), Game with its player prefab, EnvMan's sun and Utils.
 using System.Collections.Generic;
@@ -48,6 +48,13 @@ public partial class Player
     public int GetPlayerModel() => m_modelIndex;
     public Vector3 GetHairColor() => m_hairColor;
     public void SetHairColor(Vector3 color) => m_hairColor = color;
+
+    /// <summary>Each update counts the foods' time left down by the frame time.</summary>
+    protected override void Update()
+    {
+        base.Update();
+        foreach (Food food in m_foods) food.m_time = Mathf.Max(0f, food.m_time - Time.deltaTime);
+    }
 
     /// <summary>Eats a food: it runs for its burn time.</summary>
     public void EatFood(ItemDrop.ItemData item) => m_foods.Add(new Food { m_name = item.m_shared.m_name, m_item = item, m_time = item.m_shared.m_foodBurnTime });

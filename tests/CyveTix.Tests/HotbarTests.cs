@@ -32,6 +32,14 @@ namespace CyveTix.Tests
             var actions = (RectTransform)UiRoot.Find("Hotbar/actions");
             Assert.Equal(HudLayout.EdgeX(actions, false) + 12f, card.position.x, 3);
             Assert.True(card.Find("borderTop").GetComponent<Image>().enabled);
+            actions.Find("slot6").gameObject.SetActive(false);
+            actions.Find("slot7").gameObject.SetActive(false);
+            Frame.Step();
+            var corners = new Vector3[4];
+            ((RectTransform)actions.Find("slot5")).GetWorldCorners(corners);
+            Assert.Equal(corners[2].x + 12f, card.position.x, 3);
+            actions.Find("slot6").gameObject.SetActive(true);
+            actions.Find("slot7").gameObject.SetActive(true);
 
             using (Set(CyveTixPlugin.ShowSlotXpBarCompact, true))
             using (Set(CyveTixPlugin.ShowSlotXpBarBorder, false))

@@ -23,6 +23,7 @@ namespace CyveTix.Tests
             Assert.Contains("ShowSlotXpBarAnchor = RightOfSlots", text);
             Assert.Contains("ShardSocketHotkey = E", text);
             Assert.Contains("ShowBackpackMesh = true", text);
+            Assert.Contains("PotionCooldownDimOpacity = 0.55", text);
             Assert.Equal(67, text.Split('\n').Count(l => l.Contains(" = ")));
             // The edited value is read back; the renamed setting and the emptied section are gone.
             Assert.Equal(55f, CyveTixPlugin.CompassTop.Value);

@@ -79,6 +79,8 @@ namespace CyveTix.Tests
                 Assert.Equal("Fire (Resistant)", rows["Resistances:"]);
                 Assert.Equal("10 / 300 kg", rows["Weight:"]);
                 Assert.Equal("Honey mead  20m 0s", rows["Food:"]);
+                Frame.Step(30f);
+                Assert.Equal("Honey mead  19m 29s", Rows()["Food:"]);
                 Assert.Contains("Rested  ", rows[""]);
                 Assert.Equal("23", rows["Swords:"]);
 
@@ -148,6 +150,30 @@ namespace CyveTix.Tests
                 Assert.Equal((128, 128), (shot.width, shot.height));
                 Color32 backdrop = shot.GetPixel(64, 64);
                 Assert.True(backdrop.a == 255 && (backdrop.r > 0 || backdrop.g > 0 || backdrop.b > 0));
+
+                // A new look on a dedicated server shows the Steam avatar; the old look brings the
+                // cached shot back; a new helmet takes a new shot.
+                Me.SetHairColor(new Vector3(0.3f, 0.1f, 0f));
+                ZNet.instance.m_dedicated = true;
+                InventoryGui.instance.Hide();
+                Open();
+                Assert.Equal(Steamworks.SteamUtils.AvatarSize, portrait.texture.width);
+                Me.SetHairColor(new Vector3(0.2f, 0.1f, 0f));
+                ZNet.instance.m_dedicated = false;
+                InventoryGui.instance.Hide();
+                Open();
+                Assert.Same(shot, portrait.texture);
+                var helmet = new ItemDrop.ItemData { m_dropPrefab = new GameObject("HelmetBronze") };
+                helmet.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Helmet;
+                Me.GetInventory().AddItem(helmet);
+                Me.EquipItem(helmet);
+                InventoryGui.instance.Hide();
+                Open();
+                Frame.Steps(4);
+                Assert.NotSame(shot, portrait.texture);
+                Assert.Equal("TalmeVik_CharPortrait", portrait.texture.name);
+                Me.UnequipItem(helmet);
+                Me.GetInventory().RemoveItem(helmet);
 
                 using (Set(CyveTixPlugin.StatsPortrait, false))
                 {
