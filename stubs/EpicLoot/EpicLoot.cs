@@ -1,4 +1,4 @@
-// Stand-in for the Epic Loot mod: magic items (rarity, display name, socket count), its shard
+// Stand-in for the Epic Loot mod: magic items (rarity, display name, socket count, effects), its shard
 // socket panel (a grid of sockets beside the player's inventory) with open and close, and its
 // input: Use (E) over a socketed item in the player's grid opens the panel for it.
 using System.Collections.Generic;
@@ -24,11 +24,18 @@ namespace EpicLoot
 
     public enum ItemRarity { Magic, Rare, Epic, Legendary, Mythic }
 
+    public class MagicItemEffect
+    {
+        public string EffectType;
+        public float EffectValue;
+    }
+
     public class MagicItem
     {
         public ItemRarity Rarity;
         public string DisplayName;
         public int SocketCount;
+        public List<MagicItemEffect> Effects = new List<MagicItemEffect>();
 
         public bool HasSockets() => SocketCount > 0;
     }

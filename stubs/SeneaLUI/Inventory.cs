@@ -1,5 +1,6 @@
 // Stand-in for the UI mod's inventory (namespace SeneaLUI.Inv): the inventory view with its
-// quiver foot label and container panel, the slot rules (charms, keys, fixed equipment slots,
+// quiver foot label, container panel, craft view (rebuilt each time the inventory opens) and the
+// tooltip of the item under the pointer, the slot rules (charms, keys, fixed equipment slots,
 // crafting categories), the key pouch, and the craft view's category filter.
 using System.Collections.Generic;
 using TMPro;
@@ -12,6 +13,8 @@ namespace SeneaLUI.Inv
         private GameObject _panel;
         private TextMeshProUGUI _quiverTitle;
         private ContainerView _container;
+        private ItemDrop.ItemData _tipItem;
+        public readonly CraftView Craft = new CraftView();
 
         private void Awake()
         {
@@ -28,7 +31,9 @@ namespace SeneaLUI.Inv
 
         public void Tick(bool open)
         {
+            if (open && !_panel.activeSelf) Craft.Rebuild();
             if (_panel.activeSelf != open) _panel.SetActive(open);
+            TipForHovered(open);
             if (!open) return;
             _container.Tick();
             PlaceFootLabels();
@@ -42,6 +47,24 @@ namespace SeneaLUI.Inv
             if (p != null) foreach (var item in p.GetEquippedItems()) quiver |= item.m_shared.m_name.ToLowerInvariant().Contains("quiver");
             _quiverTitle.gameObject.SetActive(quiver);
             _quiverTitle.rectTransform.anchoredPosition = new Vector2(-420f, 0f);
+        }
+
+        // While the inventory is open the tooltip shows the item under the pointer; it hides over
+        // an empty cell, outside the grids and when the inventory closes.
+        private void TipForHovered(bool open)
+        {
+            InventoryGui gui = InventoryGui.instance;
+            ItemDrop.ItemData item = open ? Hovered(gui.m_playerGrid) ?? Hovered(gui.m_containerGrid) : null;
+            if (item == _tipItem) return;
+            _tipItem = item;
+            if (item != null) Components.Tooltip.ShowItem(item);
+            else Components.Tooltip.Hide();
+        }
+
+        private static ItemDrop.ItemData Hovered(InventoryGrid grid)
+        {
+            InventoryGrid.Element cell = grid.GetHoveredElement();
+            return cell != null ? grid.GetItem(cell.m_pos) : null;
         }
 
         internal static TextMeshProUGUI Label(Transform parent, string name, string text)

@@ -61,11 +61,10 @@ namespace SeneaLUI.Components
         public static string RightText => _right.text;
         public static bool Visible => _panel.gameObject.activeSelf;
 
-        /// <summary>Hovering an item: its tip, with the set rows, built and laid out.</summary>
+        /// <summary>Hovering an item: its tip built and laid out.</summary>
         public static void ShowItem(ItemDrop.ItemData item)
         {
             Tip tip = Inv.Tips.ForItem(item);
-            Inv.Tips.AddSet(tip, item);
             Build(tip);
             Layout();
         }
@@ -121,16 +120,51 @@ namespace SeneaLUI.Inv
     {
         public static string Lang => "English";
 
-        // The item's name, type line and a Stats section; the UI mod splits rows evenly.
+        // The item's name, type line and the sections it has: Damage (a weapon), Defense
+        // (armour), Stats, Magic Effects (an Epic Loot magic item) and Set. The UI mod splits rows
+        // evenly.
         public static Tip ForItem(ItemDrop.ItemData item)
         {
             var tip = new Tip { Title = item.m_shared.m_name, Sub = item.m_shared.m_itemType.ToString() };
+            HitData.DamageTypes d = item.m_shared.m_damages;
+            if (d.GetTotalDamage() > 0f)
+            {
+                tip.Head(Core.Loc.Damage);
+                var types = new[] { ("Blunt", d.m_blunt), ("Slash", d.m_slash), ("Pierce", d.m_pierce), ("Chop", d.m_chop), ("Pickaxe", d.m_pickaxe),
+                    ("Fire", d.m_fire), ("Frost", d.m_frost), ("Lightning", d.m_lightning), ("Poison", d.m_poison), ("Spirit", d.m_spirit) };
+                foreach (var (name, value) in types) if (value > 0f) tip.Add(name, value.ToString("0"));
+            }
+            if (item.m_shared.m_armor > 0)
+            {
+                tip.Head(Core.Loc.Defense);
+                tip.Add("Armor", item.m_shared.m_armor.ToString());
+            }
             tip.Head(Core.Loc.Stats);
             tip.Add("Weight", item.m_shared.m_weight.ToString("0.0"));
             tip.Add("Stack", item.m_stack.ToString());
+            if (MagicEffects(item) is System.Collections.IEnumerable effects)
+            {
+                tip.Head(Core.Loc.TipEffects);
+                foreach (object effect in effects)
+                    tip.Add((string)effect.GetType().GetField("EffectType").GetValue(effect),
+                        ((float)effect.GetType().GetField("EffectValue").GetValue(effect)).ToString("+0.#;-0.#") + "%");
+            }
             tip.Split = (tip.Rows.Count + 1) / 2;
             tip.Version++;
+            AddSet(tip, item);
             return tip;
+        }
+
+        // The effects of an Epic Loot magic item, when Epic Loot is loaded; null otherwise.
+        private static object MagicEffects(ItemDrop.ItemData item)
+        {
+            foreach (var asm in System.AppDomain.CurrentDomain.GetAssemblies())
+            {
+                var ext = asm.GetType("EpicLoot.ItemDataExtensions");
+                object magic = ext?.GetMethod("GetMagicItem")?.Invoke(null, new object[] { item });
+                if (magic != null) return magic.GetType().GetField("Effects").GetValue(magic);
+            }
+            return null;
         }
 
         // The set bonus rows of an item that belongs to a set.

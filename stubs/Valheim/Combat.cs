@@ -108,10 +108,19 @@ public partial class Character
         m_currentHealth -= hit.GetTotalDamage();
     }
 
-    /// <summary>Called on the first update that finds the health gone.</summary>
+    /// <summary>
+    /// Called on the first update that finds the health gone. The local player's death leaves a
+    /// Death pin where it fell; the stand-in then respawns that player in place, healed.
+    /// </summary>
     public void OnDeath()
     {
         m_onDeath?.Invoke();
+        if (this == Player.m_localPlayer)
+        {
+            if (Minimap.instance != null) Minimap.instance.AddPin(transform.position, Minimap.PinType.Death, "", true, false);
+            m_currentHealth = m_health;
+            return;
+        }
         UnityEngine.Object.Destroy(gameObject);
     }
 }

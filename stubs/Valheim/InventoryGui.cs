@@ -1,6 +1,6 @@
 // Stand-in for the game's inventory window: InventoryGui (shown with or without a container,
-// dragging an item, left and right clicks on grid items), InventoryGrid, Container, Recipe and
-// ObjectDB.
+// dragging an item, left and right clicks on grid items), InventoryGrid (a left click on the cell
+// under the pointer selects it, a right click uses it), Container, Recipe and ObjectDB.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -27,12 +27,23 @@ public class InventoryGrid : MonoBehaviour
 
     public Inventory m_inventory;
     public float m_elementSpace = 64f;
+    public System.Action<InventoryGrid, ItemDrop.ItemData, Vector2i, Modifier> m_onSelected;
+    public System.Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onRightClick;
     private readonly List<Element> m_elements = new List<Element>();
 
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetItem(Vector2i pos) => m_inventory?.GetItemAt(pos.x, pos.y);
 
-    private void Update() => UpdateGui();
+    // A mouse press goes to the cell under the pointer: left clicks its button, right uses it.
+    private void Update()
+    {
+        UpdateGui();
+        bool left = Input.GetMouseButtonDown(0), right = Input.GetMouseButtonDown(1);
+        Element hovered = left || right ? GetHoveredElement() : null;
+        if (hovered == null) return;
+        if (left) hovered.m_button.onClick.Invoke();
+        else m_onRightClick?.Invoke(this, GetItem(hovered.m_pos), hovered.m_pos);
+    }
 
     // One cell a slot, laid out from the grid's top-left.
     public void UpdateGui()
@@ -50,7 +61,9 @@ public class InventoryGrid : MonoBehaviour
                 rt.anchorMin = rt.anchorMax = new Vector2(0f, 1f);
                 rt.sizeDelta = new Vector2(m_elementSpace, m_elementSpace);
                 rt.anchoredPosition = new Vector2((x + 0.5f) * m_elementSpace, -(y + 0.5f) * m_elementSpace);
-                m_elements.Add(new Element { m_pos = new Vector2i(x, y), m_go = go, m_button = go.AddComponent<UnityEngine.UI.Button>() });
+                var element = new Element { m_pos = new Vector2i(x, y), m_go = go, m_button = go.AddComponent<UnityEngine.UI.Button>() };
+                element.m_button.onClick.AddListener(() => m_onSelected?.Invoke(this, GetItem(element.m_pos), element.m_pos, Modifier.Select));
+                m_elements.Add(element);
             }
     }
 
@@ -77,6 +90,13 @@ public class InventoryGui : MonoBehaviour
     private int m_dragAmount;
 
     private void Awake() => instance = this;
+
+    // The grids are handed in after Awake here, so their clicks are joined on the first frame.
+    private void Start()
+    {
+        m_playerGrid.m_onSelected = m_containerGrid.m_onSelected = OnSelectedItem;
+        m_playerGrid.m_onRightClick = m_containerGrid.m_onRightClick = OnRightClickItem;
+    }
 
     public static bool IsVisible() => instance != null && instance.m_inventoryRoot.activeSelf;
 

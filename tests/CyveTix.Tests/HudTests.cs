@@ -83,20 +83,28 @@ namespace CyveTix.Tests
         public void DeathPinsAreCheckedAndShownOnTheCompass()
         {
             CompassView c = HudRoot.Instance.Compass;
-            Minimap.PinData death, other;
+            var pins = Minimap.instance.GetPins();
+            Minimap.PinData Die()
+            {
+                Me.m_currentHealth = 0f;
+                Frame.Step();
+                return pins.Last();
+            }
+            Me.transform.position = new Vector3(5f, 0f, 7f);
             using (Set(CyveTixPlugin.DeathPinOnCompass, true))
             {
-                death = Minimap.instance.AddPin(Vector3.zero, Minimap.PinType.Death, "", true, false);
-                other = Minimap.instance.AddPin(Vector3.zero, Minimap.PinType.Icon0, "", true, false);
-                Assert.True(death.m_checked);
-                Assert.True(c.Shown(death));
-                Assert.False(other.m_checked);
-                other.m_checked = true;
-                Assert.False(c.Shown(other));
+                var death = Die();
+                Assert.Equal((Minimap.PinType.Death, new Vector3(5f, 0f, 7f), true), (death.m_type, death.m_pos, death.m_checked));
+                Assert.Contains(death, c.Pins());
+                var other = new Minimap.PinData { m_type = Minimap.PinType.Icon0, m_checked = true };
+                pins.Add(other);
+                Assert.DoesNotContain(other, c.Pins());
+                pins.Remove(other);
             }
-            var stock = Minimap.instance.AddPin(Vector3.zero, Minimap.PinType.Death, "", true, false);
+            var stock = Die();
             Assert.False(stock.m_checked);
-            Assert.False(c.Shown(stock));
+            Assert.DoesNotContain(stock, c.Pins());
+            Me.transform.position = Vector3.zero;
         }
 
         [Fact]

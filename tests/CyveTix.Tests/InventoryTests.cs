@@ -37,11 +37,12 @@ namespace CyveTix.Tests
         {
             var pack = Item("$item_backpack_meadows", ItemDrop.ItemData.ItemType.Shoulder, "BackpackMeadows");
             Me.GetInventory().AddItem(pack);
-            Me.EquipItem(pack);
             var bag = Spawn<Container>("bag");
             bag.m_name = "Backpack";
             InventoryGui.instance.Show(bag);
-            Frame.Steps(2);
+            Frame.Step();
+            PointAt(pack.m_gridPos);
+            Click(KeyCode.Mouse1);
 
             Transform chip = Chip("CyveTix_BackpackMesh");
             var sub = chip.parent.Find("sub").GetComponent<TextMeshProUGUI>();
@@ -71,9 +72,10 @@ namespace CyveTix.Tests
         {
             var quiver = Item("$item_quiver_leather", ItemDrop.ItemData.ItemType.Utility, "QuiverLeather");
             Me.GetInventory().AddItem(quiver);
-            Me.EquipItem(quiver);
             InventoryGui.instance.Show(null);
-            Frame.Steps(2);
+            Frame.Step();
+            PointAt(quiver.m_gridPos);
+            Click(KeyCode.Mouse1);
 
             Transform chip = Chip("CyveTix_QuiverMesh");
             var title = chip.parent.Find("QuiverTitle").GetComponent<TextMeshProUGUI>();
@@ -104,6 +106,8 @@ namespace CyveTix.Tests
             wish.m_shared.m_equipStatusEffect = finder;
             Inventory inv = Me.GetInventory();
             inv.AddItem(wish, new Vector2i(0, 1));
+            InventoryGui.instance.Show(null);
+            Frame.Step();
             using (Set(CyveTixPlugin.WishboneInKeySlot, true))
             {
                 Assert.True(Slots.IsKey(wish));
@@ -111,18 +115,29 @@ namespace CyveTix.Tests
                 Assert.Equal(-1, Slots.SlotRaw(wish));
                 Assert.True(Slots.Accepts(Slots.Charm, wish));
 
-                Assert.False(Me.EquipItem(wish));
+                Vector2i key = wish.m_gridPos;
+                Assert.True(Slots.IsKeyCell(inv, key.x, key.y));
+                PointAt(key);
+                Click(KeyCode.Mouse1);
                 Assert.False(wish.m_equipped);
-                Assert.True(Slots.IsKeyCell(inv, wish.m_gridPos.x, wish.m_gridPos.y));
+                Assert.Equal(key, wish.m_gridPos);
                 System.Threading.Thread.Sleep(1100);
                 Frame.Step();
                 Assert.True(Me.GetSEMan().HaveStatusEffect(finder.NameHash()));
+
+                Click(KeyCode.Mouse0);
+                Assert.Same(wish, InventoryGui.instance.GetDragItem());
+                PointAt(new Vector2i(3, 2));
+                Click(KeyCode.Mouse0);
+                Assert.Null(InventoryGui.instance.GetDragItem());
+                Assert.Equal(new Vector2i(3, 2), wish.m_gridPos);
             }
             System.Threading.Thread.Sleep(1100);
             Frame.Step();
             Assert.False(Me.GetSEMan().HaveStatusEffect(finder.NameHash()));
-            Assert.True(Me.EquipItem(wish));
+            Click(KeyCode.Mouse1);
             Assert.True(wish.m_equipped);
+            InventoryGui.instance.Hide();
             Drop(wish);
         }
 
@@ -148,8 +163,11 @@ namespace CyveTix.Tests
             }
             Assert.Equal(2, Slots.Category(pick.m_itemData));
 
-            var view = new CraftView();
-            view.Rebuild();
+            var view = Find("SeneaLUI_Inventory").GetComponent<InventoryView>().Craft;
+            InventoryGui.instance.Hide();
+            Frame.Step();
+            InventoryGui.instance.Show(null);
+            Frame.Step();
             view.Select(2);
             Assert.Equal(new[] { axe.m_itemData, pick.m_itemData }, view.Shown.Select(r => r.Item));
             Assert.Equal(0, view.Rows.First(r => r.Item == axe.m_itemData).Cat);
@@ -157,71 +175,72 @@ namespace CyveTix.Tests
             Assert.Equal(new[] { axe.m_itemData, sword.m_itemData }, view.Shown.Select(r => r.Item));
 
             recipes.RemoveAll(r => r.m_item == pick);
-            view.Rebuild();
+            InventoryGui.instance.Hide();
+            Frame.Step();
+            InventoryGui.instance.Show(null);
+            Frame.Step();
             Assert.True(view.ChipsShown[3] && view.CategoriesOn);
+            InventoryGui.instance.Hide();
+            Frame.Step();
             recipes.Clear();
         }
 
-        private static Tip Combat()
+        // An armour piece of a set, with two magic effects, in the player's bag at (4, 1).
+        private static ItemDrop.ItemData Armour()
         {
-            var tip = new Tip { Title = "Sword", Sub = "One-handed" };
-            tip.Head("Damage");
-            tip.Add("Slash", "55");
-            tip.Head("Stats");
-            for (int i = 0; i < 6; i++) tip.Add("Stat number " + i, "10");
-            tip.Head("Magic Effects");
-            tip.Add("Fire damage", "+12%");
-            tip.Add("Movement speed", "+5%");
-            tip.Head("Set");
-            tip.Add("Bronze set", "");
-            tip.Split = (tip.Rows.Count + 1) / 2;
-            tip.Version = 1;
-            return tip;
+            var mail = Item("Bronze chain mail", ItemDrop.ItemData.ItemType.Chest);
+            mail.m_shared.m_armor = 24;
+            mail.m_shared.m_setName = "Bronze armor set";
+            EpicLoot.ItemDataExtensions.SetMagicItem(mail, new EpicLoot.MagicItem { Effects = { new EpicLoot.MagicItemEffect { EffectType = "Fire resistance", EffectValue = 12f },
+                new EpicLoot.MagicItemEffect { EffectType = "Movement speed", EffectValue = 5f } } });
+            Me.GetInventory().AddItem(mail, new Vector2i(4, 1));
+            return mail;
         }
 
-        private static int IndexOf(Tip tip, string head) => tip.Rows.FindIndex(r => r.Head && r.Label == head);
-
-        private static (string, int) Layout(Tip tip) => (string.Join("|", tip.Rows.Select(r => r.Label)), tip.Split);
+        // The pointer leaves for an empty cell (the tip hides) and comes back to (4, 1).
+        private static void Hover()
+        {
+            PointAt(new Vector2i(5, 1));
+            Assert.False(Tooltip.Visible);
+            PointAt(new Vector2i(4, 1));
+            Assert.True(Tooltip.Visible);
+        }
 
         [Fact]
         public void TooltipKeepsCombatLeftAndBalancesTheRestPerSetting()
         {
-            var tip = Combat();
-            Tooltip.Build(tip);
-            Assert.Equal(0, IndexOf(tip, "Damage"));
-            Assert.True(IndexOf(tip, "Magic Effects") < tip.Split);
-            Assert.True(IndexOf(tip, "Set") < tip.Split);
-            Assert.True(IndexOf(tip, "Stats") >= tip.Split);
-            Assert.StartsWith("Damage\nSlash 55", Tooltip.LeftText);
-            var first = Layout(tip);
-
+            var mail = Armour();
+            InventoryGui.instance.Show(null);
+            Hover();
+            Assert.StartsWith("Defense\nArmor 24", Tooltip.LeftText);
+            Assert.Contains("Magic Effects\nFire resistance +12%", Tooltip.LeftText);
+            Assert.StartsWith("Stats\nWeight 1.0", Tooltip.RightText);
             using (Set(CyveTixPlugin.ItemTipOverflow, ItemTipLeftOverflow.Set))
             {
-                tip = Combat();
-                Tooltip.Build(tip);
-                Assert.True(IndexOf(tip, "Magic Effects") >= tip.Split);
-                Assert.True(IndexOf(tip, "Stats") < tip.Split);
+                Hover();
+                Assert.Contains("Stats", Tooltip.LeftText);
+                Assert.StartsWith("Magic Effects", Tooltip.RightText);
             }
             using (Set(CyveTixPlugin.ItemTipOverflow, ItemTipLeftOverflow.SplitEqually))
             {
-                tip = Combat();
-                var built = Layout(tip);
-                Tooltip.Build(tip);
-                Assert.Equal(built, Layout(tip));
+                Hover();
+                Assert.Equal("Defense\nArmor 24\nStats\nWeight 1.0\nStack 1", Tooltip.LeftText);
             }
-            tip = Combat();
-            Tooltip.Build(tip);
-            Tooltip.Build(tip);
-            Assert.Equal(first, Layout(tip));
-            Tooltip.Hide();
+            Input.mousePosition = new Vector3(-100f, -100f);
+            Frame.Step();
+            Assert.False(Tooltip.Visible);
+            InventoryGui.instance.Hide();
+            Frame.Step();
+            Me.GetInventory().RemoveItem(mail);
         }
 
         [Fact]
         public void TooltipShowsTheItemIconLeftOfTheTypeLine()
         {
-            var item = Item("Bronze sword", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            var item = Armour();
             item.m_shared.m_icons = new[] { Sprite.Create(new Texture2D(32, 32), new Rect(0, 0, 32, 32), Vector2.zero) };
-            Tooltip.ShowItem(item);
+            InventoryGui.instance.Show(null);
+            Hover();
             var panel = Find("SeneaLUI_Tooltip").transform;
             var icon = panel.Find("CyveTix_TipItemIcon").GetComponent<Image>();
             var sub = panel.Find("sub").GetComponent<TextMeshProUGUI>();
@@ -232,11 +251,14 @@ namespace CyveTix.Tests
 
             using (Set(CyveTixPlugin.ShowTooltipItemIcon, false))
             {
-                Tooltip.ShowItem(item);
+                Hover();
                 Assert.False(icon.gameObject.activeSelf);
                 Assert.Equal(10f, sub.rectTransform.anchoredPosition.x);
             }
-            Tooltip.Hide();
+            InventoryGui.instance.Hide();
+            Frame.Step();
+            Assert.False(Tooltip.Visible);
+            Me.GetInventory().RemoveItem(item);
         }
     }
 }

@@ -27,13 +27,8 @@ namespace CyveTix.Tests
         // The pointer rests on the item's cell and the hotkey goes down.
         private static void PressOn(Vector2i at)
         {
-            var grid = InventoryGui.instance.m_playerGrid;
-            var cell = (RectTransform)grid.transform.Find("element (" + at.x + "," + at.y + ")");
-            var c = new Vector3[4];
-            cell.GetWorldCorners(c);
-            Input.mousePosition = (c[0] + c[2]) / 2f;
-            Input.Tap(KeyCode.E);
-            Frame.Step();
+            PointAt(at);
+            Click(KeyCode.E);
         }
 
         private static GameObject Window => Find("CyveTix_ShardSockets");

@@ -55,7 +55,8 @@ namespace CyveTix.Tests
                 chest.m_shared.m_armor = 24;
                 chest.m_shared.m_weight = 10f;
                 Me.GetInventory().AddItem(chest);
-                Me.EquipItem(chest);
+                PointAt(chest.m_gridPos);
+                Click(KeyCode.Mouse1);
                 Me.m_damageModifiers.m_fire = HitData.DamageModifier.Resistant;
                 Me.m_skillLevels[Skills.SkillType.Swords] = 23f;
                 var mead = new ItemDrop.ItemData();
@@ -166,7 +167,8 @@ namespace CyveTix.Tests
                 var helmet = new ItemDrop.ItemData { m_dropPrefab = new GameObject("HelmetBronze") };
                 helmet.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Helmet;
                 Me.GetInventory().AddItem(helmet);
-                Me.EquipItem(helmet);
+                PointAt(helmet.m_gridPos);
+                Click(KeyCode.Mouse1);
                 InventoryGui.instance.Hide();
                 Open();
                 Frame.Steps(4);

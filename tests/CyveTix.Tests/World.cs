@@ -20,6 +20,23 @@ namespace CyveTix.Tests
             UnityEngine.Object.FindObjectsOfType<Transform>().Concat(Resources.FindObjectsOfTypeAll<Transform>())
                 .Select(t => t.gameObject).FirstOrDefault(g => g.name == name);
 
+        // The pointer rests on a cell of the player's grid (the inventory is open) for a frame.
+        public static void PointAt(Vector2i at)
+        {
+            var cell = (RectTransform)InventoryGui.instance.m_playerGrid.transform.Find("element (" + at.x + "," + at.y + ")");
+            var c = new Vector3[4];
+            cell.GetWorldCorners(c);
+            Input.mousePosition = (c[0] + c[2]) / 2f;
+            Frame.Step();
+        }
+
+        // A key or mouse button goes down and up in one frame.
+        public static void Click(KeyCode key)
+        {
+            Input.Tap(key);
+            Frame.Step();
+        }
+
         // Sets a setting for the length of a using block.
         public static IDisposable Set<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value)
         {
