@@ -164,10 +164,15 @@ namespace CyveTix.Tests
             Assert.Equal(2, Slots.Category(pick.m_itemData));
 
             var view = Find("SeneaLUI_Inventory").GetComponent<InventoryView>().Craft;
-            InventoryGui.instance.Hide();
-            Frame.Step();
-            InventoryGui.instance.Show(null);
-            Frame.Step();
+            // Closed for a frame, then opened: the UI mod rebuilds its craft view.
+            void Reopen()
+            {
+                InventoryGui.instance.Hide();
+                Frame.Step();
+                InventoryGui.instance.Show(null);
+                Frame.Step();
+            }
+            Reopen();
             view.Select(2);
             Assert.Equal(new[] { axe.m_itemData, pick.m_itemData }, view.Shown.Select(r => r.Item));
             Assert.Equal(0, view.Rows.First(r => r.Item == axe.m_itemData).Cat);
@@ -175,10 +180,7 @@ namespace CyveTix.Tests
             Assert.Equal(new[] { axe.m_itemData, sword.m_itemData }, view.Shown.Select(r => r.Item));
 
             recipes.RemoveAll(r => r.m_item == pick);
-            InventoryGui.instance.Hide();
-            Frame.Step();
-            InventoryGui.instance.Show(null);
-            Frame.Step();
+            Reopen();
             Assert.True(view.ChipsShown[3] && view.CategoriesOn);
             InventoryGui.instance.Hide();
             Frame.Step();
@@ -215,6 +217,7 @@ namespace CyveTix.Tests
             Assert.StartsWith("Defense\nArmor 24", Tooltip.LeftText);
             Assert.Contains("Magic Effects\nFire resistance +12%", Tooltip.LeftText);
             Assert.StartsWith("Stats\nWeight 1.0", Tooltip.RightText);
+            string left = Tooltip.LeftText;
             using (Set(CyveTixPlugin.ItemTipOverflow, ItemTipLeftOverflow.Set))
             {
                 Hover();
@@ -226,6 +229,8 @@ namespace CyveTix.Tests
                 Hover();
                 Assert.Equal("Defense\nArmor 24\nStats\nWeight 1.0\nStack 1", Tooltip.LeftText);
             }
+            Hover();
+            Assert.Equal(left, Tooltip.LeftText);
             Input.mousePosition = new Vector3(-100f, -100f);
             Frame.Step();
             Assert.False(Tooltip.Visible);
