@@ -49,7 +49,8 @@ namespace CyveTix
             Patch(harmony, footLabels, "AfterLayout", "PlaceFootLabels");
             Patch(harmony, footer, "AfterLayout", footer != null ? footer.Name : "PlaceFooter");
             Patch(harmony, pov, "AfterLayout", "PlacePovTitles");
-            Patch(harmony, tick, "AfterTick", "Tick");
+            // A Tick without the open flag places on every call, as PlaceFootLabels does.
+            Patch(harmony, tick, tick != null && tick.GetParameters().Length == 0 ? "AfterLayout" : "AfterTick", "Tick");
             // Logged only when none of the three layout hooks exist. The Tick hook can still place
             // the button.
             if (footLabels == null && footer == null && pov == null)

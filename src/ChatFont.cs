@@ -130,8 +130,8 @@ namespace CyveTix
                 if (string.Equals(a.name, name, StringComparison.OrdinalIgnoreCase))
                 {
                     _asset = a;
-                    // A hit re-arms the one-time warning and the name listing, so a later miss
-                    // logs again with a fresh list.
+                    // A hit, here or by prefix below, re-arms the one-time warning and the name
+                    // listing, so a later miss logs again with a fresh list.
                     _missingWarned = false;
                     _foundNamesLogged = false;
                     return a;
@@ -145,6 +145,7 @@ namespace CyveTix
             {
                 _asset = partial;
                 _missingWarned = false;
+                _foundNamesLogged = false;
                 return partial;
             }
 
@@ -212,9 +213,14 @@ namespace CyveTix
 
             // Unscaled time keeps the two-second rescan throttle running while game time is paused
             // or slowed.
-            TMP_FontAsset asset = wantName ? Resolve(name, Time.unscaledTimeAsDouble) : null;
+            double now = Time.unscaledTimeAsDouble;
+            bool throttled = now < _nextScan;
+            TMP_FontAsset asset = wantName ? Resolve(name, now) : null;
             if (wantName && asset == null)
             {
+                // A miss inside the throttle was no scan: only the size is applied, and the name
+                // is looked up again on a later tick.
+                if (throttled) { Apply(chat.m_output, null, false, size); return; }
                 // Warns once per run of misses, and the asset listing is logged only the first
                 // time.
                 if (!_missingWarned)

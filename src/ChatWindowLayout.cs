@@ -763,6 +763,8 @@ namespace CyveTix
             }
 
             _clipped = false;
+            // Paging goes back to its unclipped step of 5.
+            _clipLines = 0;
             RestoreVisible(Chat.instance);
 
             if (_clip != null)

@@ -21,9 +21,6 @@ namespace CyveTix
             try
             {
                 string path = config.ConfigFilePath;
-                // This runs before the path checks, so the orphaned entries are cleared even when
-                // the file is missing or nothing gets pruned.
-                ClearUnrecognizedLines(config);
                 if (string.IsNullOrEmpty(path) || !File.Exists(path)) return;
 
                 var bound = new HashSet<string>();
@@ -46,6 +43,9 @@ namespace CyveTix
                     return;
                 }
 
+                // The orphaned entries are cleared only when they are pruned, so over the limit
+                // the next save keeps them.
+                ClearUnrecognizedLines(config);
                 List<string> kept = DropUnbound(lines, bound);
                 // The file is written as UTF-8 without a byte order mark.
                 File.WriteAllLines(path, kept, new System.Text.UTF8Encoding(false));

@@ -735,8 +735,10 @@ namespace CyveTix
                 float width = Mathf.Abs(b.x - a.x) / Mathf.Max(0.01f, factor);
                 float height = Mathf.Abs(b.y - a.y) / Mathf.Max(0.01f, factor);
                 // A measurement of 1 unit or less is treated as failed, and the rect size is used
-                // instead.
-                if (width > 1f && height > 1f) return new Vector2(width, height);
+                // instead. The corners already hold the window's own scale, which ClampToScreen
+                // applies, so it is taken out here.
+                if (width > 1f && height > 1f)
+                    return new Vector2(width / Mathf.Max(0.01f, rt.localScale.x), height / Mathf.Max(0.01f, rt.localScale.y));
             }
             catch (Exception) { }
             return new Vector2(rt.rect.width, rt.rect.height);

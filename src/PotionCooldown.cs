@@ -27,7 +27,7 @@ namespace CyveTix
             }
             _on = true;
 
-            if (Time.unscaledTime - _next < Interval) return;
+            if (Time.unscaledTime < _next) return;
             _next = Time.unscaledTime + Interval;
             Update();
         }

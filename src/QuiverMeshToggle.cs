@@ -92,8 +92,9 @@ namespace CyveTix
             {
                 try
                 {
-                    harmony.Patch(tick, postfix: new HarmonyMethod(
-                        typeof(QuiverMeshToggle), nameof(AfterTick)));
+                    // A Tick without the open flag places on every call, as PlaceFootLabels does.
+                    harmony.Patch(tick, postfix: new HarmonyMethod(typeof(QuiverMeshToggle),
+                        tick.GetParameters().Length == 0 ? nameof(AfterLabels) : nameof(AfterTick)));
                 }
                 catch (Exception ex)
                 {

@@ -382,13 +382,15 @@ namespace CyveTix
 
             foreach (Action<Texture2D> callback in callbacks)
             {
-                // A throwing callback is swallowed so the remaining ones still receive the shot.
+                // A throwing callback is logged and skipped, so the remaining ones still receive
+                // the shot.
                 try
                 {
                     callback?.Invoke(shot);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Debug.LogWarning("[CyveTix] A portrait callback failed: " + ex.Message);
                 }
             }
         }
@@ -487,7 +489,9 @@ namespace CyveTix
             SetLayer(_model.transform);
             _model.SetActive(false);
 
-            // A 16-bit depth buffer so the model's own faces sort correctly.
+            // The target of a rig lost with its scene goes with it. A 16-bit depth buffer so the
+            // model's own faces sort correctly.
+            if (_target != null) Object.Destroy(_target);
             _target = new RenderTexture(Size, Size, 16, RenderTextureFormat.ARGB32);
             _target.name = "TalmeVik_PortraitTarget";
 

@@ -1311,11 +1311,11 @@ namespace CyveTix
 
         private static float BlockPower(Player player)
         {
-            // The first equipped shield found supplies the value. Without a shield the Blocking
-            // skill level is shown.
+            // The first equipped shield found supplies its block power. Without a shield the
+            // Blocking skill level is shown.
             var shield = FindShield(player);
             return shield != null
-                ? shield.GetArmor()
+                ? shield.GetBaseBlockPower()
                 : player.GetSkillLevel(Skills.SkillType.Blocking);
         }
 

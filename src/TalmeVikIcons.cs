@@ -33,6 +33,7 @@ namespace CyveTix
                 return null;
 
             byte[] bytes;
+            using (s)
             using (MemoryStream ms = new MemoryStream())
             {
                 s.CopyTo(ms);
@@ -41,9 +42,13 @@ namespace CyveTix
             // The 2x2 size is only a placeholder, because LoadImage resizes the texture to match
             // the PNG.
             Texture2D tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-            // When decoding fails nothing is cached, so a later call retries the load.
+            // When decoding fails nothing is cached, so a later call retries the load; the texture
+            // made for this try is destroyed.
             if (!LoadPng(tex, bytes))
+            {
+                UnityEngine.Object.Destroy(tex);
                 return null;
+            }
             tex.filterMode = FilterMode.Bilinear;
 
             // Any icon becomes 14 units wide whatever its pixel size: a 28px texture gives ppu 2.

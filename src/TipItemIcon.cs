@@ -27,6 +27,8 @@ namespace CyveTix
 
         static Sprite _sprite;
         static Image _img;
+        // The tip ForItem last made; any other tip built is no item's and shows no icon.
+        static object _tip;
 
         public static void Apply(Harmony harmony)
         {
@@ -39,16 +41,25 @@ namespace CyveTix
             var forItem = tipsType != null ? AccessTools.Method(tipsType, "ForItem") : null;
             if (forItem != null)
                 harmony.Patch(forItem, postfix: new HarmonyMethod(typeof(TipItemIcon), nameof(AfterForItem)));
+            var build = AccessTools.Method(tipType, "Build");
+            if (build != null)
+                harmony.Patch(build, prefix: new HarmonyMethod(typeof(TipItemIcon), nameof(BeforeBuild)));
             var layout = AccessTools.Method(tipType, "Layout");
             if (layout != null)
                 harmony.Patch(layout, postfix: new HarmonyMethod(typeof(TipItemIcon), nameof(AfterLayout)));
         }
 
-        static void AfterForItem(ItemDrop.ItemData item)
+        static void AfterForItem(ItemDrop.ItemData item, object __result)
         {
+            _tip = __result;
             // Any exception from GetIcon leaves no sprite, and AfterLayout then hides the icon.
             try { _sprite = item != null ? item.GetIcon() : null; }
             catch (Exception) { _sprite = null; }
+        }
+
+        static void BeforeBuild(object __0)
+        {
+            if (__0 != _tip) _sprite = null;
         }
 
         static bool On =>

@@ -34,6 +34,7 @@ public partial class ItemDrop : MonoBehaviour
             public int m_maxStackSize = 1;
             public float m_weight = 1f;
             public int m_armor;
+            public float m_blockPower;
             public HitData.DamageTypes m_damages;
             public StatusEffect m_consumeStatusEffect;
             public StatusEffect m_equipStatusEffect;

@@ -83,6 +83,7 @@ public partial class ItemDrop
     public partial class ItemData
     {
         public float GetArmor() => m_shared.m_armor;
+        public float GetBaseBlockPower() => m_shared.m_blockPower;
     }
 }
 

@@ -35,16 +35,23 @@ namespace CyveTix.Tests
             using (Set(CyveTixPlugin.ChatFontAsset, "Valheim-Norse"))
             using (Set(CyveTixPlugin.ChatFontSize, 20f))
             {
-                Frame.Step();
+                Frame.Step(2.1f);
                 Assert.Equal(("Valheim-Norse", 20f), (output.font.name, output.fontSize));
                 CyveTixPlugin.ChatFontSize.Value = 3f;
                 Frame.Step();
                 Assert.Equal(6f, output.fontSize);
 
+                // A name set within two seconds of the last scan is looked up once they pass.
+                CyveTixPlugin.ChatFontAsset.Value = "Valheim-Prstartk";
+                Frame.Step();
+                Frame.Step(2.1f);
+                Assert.Equal("Valheim-Prstartk", output.font.name);
+
                 int logged = UnityEngine.Debug.Lines.Count;
                 CyveTixPlugin.ChatFontAsset.Value = "No Such Font";
-                Frame.Steps(3);
-                Assert.Equal("Valheim-Norse", output.font.name);
+                Frame.Step();
+                Frame.Step(2.1f);
+                Assert.Equal("Valheim-Prstartk", output.font.name);
                 var warning = Assert.Single(UnityEngine.Debug.Lines.Skip(logged), l => l.Contains("Chat font asset not loaded"));
                 Assert.Contains("Valheim-AveriaSansLibre", warning);
             }

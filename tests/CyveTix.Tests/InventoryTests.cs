@@ -260,6 +260,12 @@ namespace CyveTix.Tests
                 Assert.False(icon.gameObject.activeSelf);
                 Assert.Equal(10f, sub.rectTransform.anchoredPosition.x);
             }
+            // Next a tip that is no item's, as the UI mod builds for other things.
+            Hover();
+            Tooltip.Build(new Tip { Title = "Sneak" });
+            Tooltip.Layout();
+            Assert.False(icon.gameObject.activeSelf);
+            Assert.Equal(10f, panel.Find("title").GetComponent<TextMeshProUGUI>().rectTransform.anchoredPosition.x);
             InventoryGui.instance.Hide();
             Frame.Step();
             Assert.False(Tooltip.Visible);

@@ -72,6 +72,8 @@ namespace CyveTix.Tests
             CyveTix.ConfigHousekeeping.PruneLegacyEntries(cfg, Log);
             Assert.Equal(text, File.ReadAllText(path));
             Assert.Contains(UnityEngine.Debug.Lines.Skip(before), l => l.StartsWith("[Warning:test]") && l.Contains("201"));
+            cfg.Save();
+            Assert.Contains("Old200 = 1", File.ReadAllText(path));
         }
 
         [Fact]

@@ -43,6 +43,7 @@ namespace CyveTix.Tests
             Me.GetInventory().AddItem(plain, new Vector2i(2, 0));
             Transform home = InventoryGui.instance.m_inventoryRoot.transform;
             using (Set(CyveTixPlugin.ShardSocketWindow, true))
+            using (Set(CyveTixPlugin.ShardWindowPanelScale, 0.5f))
             {
                 InventoryGui.instance.Show(null);
                 Frame.Step();
@@ -63,11 +64,11 @@ namespace CyveTix.Tests
                 drag.OnDrag(new PointerEventData(null) { delta = new Vector2(100f, 50f) });
                 Assert.Equal(new Vector2(100f, 50f), rt.anchoredPosition);
                 drag.OnDrag(new PointerEventData(null) { delta = new Vector2(5000f, 0f) });
-                Assert.Equal((1920f - rt.rect.width) / 2f, rt.anchoredPosition.x);
+                Assert.Equal((1920f - rt.rect.width * 0.5f) / 2f, rt.anchoredPosition.x);
                 drag.OnPointerUp(new PointerEventData(null));
                 drag.OnPointerDown(new PointerEventData(null) { position = rt.position });
                 drag.OnDrag(new PointerEventData(null) { delta = new Vector2(-100f, 0f) });
-                Assert.Equal((1920f - rt.rect.width) / 2f, rt.anchoredPosition.x);
+                Assert.Equal((1920f - rt.rect.width * 0.5f) / 2f, rt.anchoredPosition.x);
 
                 Input.Tap(KeyCode.Escape);
                 Frame.Step();

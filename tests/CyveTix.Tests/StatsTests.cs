@@ -34,6 +34,15 @@ namespace CyveTix.Tests
             Frame.Step();
         }
 
+        // The item goes into the inventory and a right click on its cell equips it.
+        private static ItemDrop.ItemData Wear(ItemDrop.ItemData item)
+        {
+            Me.GetInventory().AddItem(item);
+            PointAt(item.m_gridPos);
+            Click(KeyCode.Mouse1);
+            return item;
+        }
+
         [Fact]
         public void StatsTabOpensTheWindowWithThePlayersValues()
         {
@@ -50,13 +59,8 @@ namespace CyveTix.Tests
 
                 Me.m_health = 110f;
                 Me.m_currentHealth = 75f;
-                var chest = new ItemDrop.ItemData();
-                chest.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Chest;
-                chest.m_shared.m_armor = 24;
-                chest.m_shared.m_weight = 10f;
-                Me.GetInventory().AddItem(chest);
-                PointAt(chest.m_gridPos);
-                Click(KeyCode.Mouse1);
+                var chest = Wear(new ItemDrop.ItemData { m_shared = { m_itemType = ItemDrop.ItemData.ItemType.Chest, m_armor = 24, m_weight = 10f } });
+                var shield = Wear(new ItemDrop.ItemData { m_shared = { m_itemType = ItemDrop.ItemData.ItemType.Shield, m_blockPower = 28f, m_weight = 0f } });
                 Me.m_damageModifiers.m_fire = HitData.DamageModifier.Resistant;
                 Me.m_skillLevels[Skills.SkillType.Swords] = 23f;
                 var mead = new ItemDrop.ItemData();
@@ -76,7 +80,7 @@ namespace CyveTix.Tests
                 Assert.Equal(new[] { "Vitals", "Defense", "Inventory & mobility", "Buffs & status", "Skills" }, headings);
                 var rows = Rows();
                 Assert.Equal("75 / 110", rows["Health:"]);
-                Assert.Equal("24", rows["Total armor:"]);
+                Assert.Equal(("24", "28"), (rows["Total armor:"], rows["Block:"]));
                 Assert.Equal("Fire (Resistant)", rows["Resistances:"]);
                 Assert.Equal("10 / 300 kg", rows["Weight:"]);
                 Assert.Equal("Honey mead  20m 0s", rows["Food:"]);
@@ -122,6 +126,8 @@ namespace CyveTix.Tests
                 InventoryGui.instance.Hide();
                 Me.UnequipItem(chest);
                 Me.GetInventory().RemoveItem(chest);
+                Me.UnequipItem(shield);
+                Me.GetInventory().RemoveItem(shield);
                 Me.GetFoods().Clear();
                 Me.GetSEMan().RemoveStatusEffect(rested);
                 Me.m_currentHealth = 100f;
@@ -164,18 +170,25 @@ namespace CyveTix.Tests
                 InventoryGui.instance.Hide();
                 Open();
                 Assert.Same(shot, portrait.texture);
-                var helmet = new ItemDrop.ItemData { m_dropPrefab = new GameObject("HelmetBronze") };
-                helmet.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Helmet;
-                Me.GetInventory().AddItem(helmet);
-                PointAt(helmet.m_gridPos);
-                Click(KeyCode.Mouse1);
+                var helmet = Wear(new ItemDrop.ItemData { m_dropPrefab = new GameObject("HelmetBronze"), m_shared = { m_itemType = ItemDrop.ItemData.ItemType.Helmet } });
                 InventoryGui.instance.Hide();
                 Open();
                 Frame.Steps(4);
                 Assert.NotSame(shot, portrait.texture);
                 Assert.Equal("TalmeVik_CharPortrait", portrait.texture.name);
+
+                // The studio goes with its scene; the next shot builds a new one and the old
+                // render target is released.
+                GameObject studio = Find("CyveTix_PortraitStudio");
+                RenderTexture target = studio.GetComponentInChildren<Camera>(true).targetTexture;
+                Object.Destroy(studio);
                 Me.UnequipItem(helmet);
                 Me.GetInventory().RemoveItem(helmet);
+                InventoryGui.instance.Hide();
+                Open();
+                Frame.Steps(4);
+                Assert.NotNull(Find("CyveTix_PortraitStudio"));
+                Assert.True(target == null);
 
                 using (Set(CyveTixPlugin.StatsPortrait, false))
                 {
