@@ -252,7 +252,8 @@ namespace CyveTix
             look.Beard = IntField(BeardHash, vis);
             look.Helmet = IntField(HelmetHash, vis);
             look.Chest = IntField(ChestHash, vis);
-            look.Shoulder = IntField(ShoulderHash, vis);
+            // The game keeps the worn shoulder item by name, so its hash stands for it.
+            look.Shoulder = ShoulderHash?.GetValue(vis) is string shoulder ? shoulder.GetStableHashCode() : IntField(ShoulderHash, vis);
             look.ShoulderVar = IntField(ShoulderVariant, vis);
             look.ShoulderQual = IntField(ShoulderQuality, vis);
             return look;

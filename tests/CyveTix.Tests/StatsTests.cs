@@ -176,6 +176,12 @@ namespace CyveTix.Tests
                 Frame.Steps(4);
                 Assert.NotSame(shot, portrait.texture);
                 Assert.Equal("TalmeVik_CharPortrait", portrait.texture.name);
+                var helmetShot = portrait.texture;
+                var cape = Wear(new ItemDrop.ItemData { m_dropPrefab = new GameObject("CapeDeerHide"), m_shared = { m_itemType = ItemDrop.ItemData.ItemType.Shoulder } });
+                InventoryGui.instance.Hide();
+                Open();
+                Frame.Steps(4);
+                Assert.NotSame(helmetShot, portrait.texture);
 
                 // The studio goes with its scene; the next shot builds a new one and the old
                 // render target is released.
@@ -184,6 +190,8 @@ namespace CyveTix.Tests
                 Object.Destroy(studio);
                 Me.UnequipItem(helmet);
                 Me.GetInventory().RemoveItem(helmet);
+                Me.UnequipItem(cape);
+                Me.GetInventory().RemoveItem(cape);
                 InventoryGui.instance.Hide();
                 Open();
                 Frame.Steps(4);
