@@ -23,26 +23,17 @@ namespace CyveTix.Tests
             return item;
         }
 
-        private static void Drop(ItemDrop.ItemData item)
-        {
-            Me.UnequipItem(item);
-            Me.GetInventory().RemoveItem(item);
-        }
-
         private static Transform Chip(string name) => Find(name).transform;
         private static string Caption(Transform chip) => chip.Find("t").GetComponent<TextMeshProUGUI>().text;
 
         [Fact]
         public void BackpackChipSitsRightOfTheContainerTitleAndHidesTheWornPack()
         {
-            var pack = Item("$item_backpack_meadows", ItemDrop.ItemData.ItemType.Shoulder, "BackpackMeadows");
-            Me.GetInventory().AddItem(pack);
             var bag = Spawn<Container>("bag");
             bag.m_name = "Backpack";
             InventoryGui.instance.Show(bag);
             Frame.Step();
-            PointAt(pack.m_gridPos);
-            Click(KeyCode.Mouse1);
+            var pack = Wear(Item("$item_backpack_meadows", ItemDrop.ItemData.ItemType.Shoulder, "BackpackMeadows"));
 
             Transform chip = Chip("CyveTix_BackpackMesh");
             var sub = chip.parent.Find("sub").GetComponent<TextMeshProUGUI>();
@@ -70,12 +61,9 @@ namespace CyveTix.Tests
         [Fact]
         public void QuiverChipHidesTheBetterArcheryQuiver()
         {
-            var quiver = Item("$item_quiver_leather", ItemDrop.ItemData.ItemType.Utility, "QuiverLeather");
-            Me.GetInventory().AddItem(quiver);
             InventoryGui.instance.Show(null);
             Frame.Step();
-            PointAt(quiver.m_gridPos);
-            Click(KeyCode.Mouse1);
+            var quiver = Wear(Item("$item_quiver_leather", ItemDrop.ItemData.ItemType.Utility, "QuiverLeather"));
 
             Transform chip = Chip("CyveTix_QuiverMesh");
             var title = chip.parent.Find("QuiverTitle").GetComponent<TextMeshProUGUI>();

@@ -34,15 +34,6 @@ namespace CyveTix.Tests
             Frame.Step();
         }
 
-        // The item goes into the inventory and a right click on its cell equips it.
-        private static ItemDrop.ItemData Wear(ItemDrop.ItemData item)
-        {
-            Me.GetInventory().AddItem(item);
-            PointAt(item.m_gridPos);
-            Click(KeyCode.Mouse1);
-            return item;
-        }
-
         [Fact]
         public void StatsTabOpensTheWindowWithThePlayersValues()
         {
@@ -124,10 +115,8 @@ namespace CyveTix.Tests
                 Assert.DoesNotContain(7 + CharacterTabs.All.IndexOf(StatsTab), tabs.Order);
 
                 InventoryGui.instance.Hide();
-                Me.UnequipItem(chest);
-                Me.GetInventory().RemoveItem(chest);
-                Me.UnequipItem(shield);
-                Me.GetInventory().RemoveItem(shield);
+                Drop(chest);
+                Drop(shield);
                 Me.GetFoods().Clear();
                 Me.GetSEMan().RemoveStatusEffect(rested);
                 Me.m_currentHealth = 100f;
@@ -188,10 +177,8 @@ namespace CyveTix.Tests
                 GameObject studio = Find("CyveTix_PortraitStudio");
                 RenderTexture target = studio.GetComponentInChildren<Camera>(true).targetTexture;
                 Object.Destroy(studio);
-                Me.UnequipItem(helmet);
-                Me.GetInventory().RemoveItem(helmet);
-                Me.UnequipItem(cape);
-                Me.GetInventory().RemoveItem(cape);
+                Drop(helmet);
+                Drop(cape);
                 InventoryGui.instance.Hide();
                 Open();
                 Frame.Steps(4);

@@ -30,6 +30,22 @@ namespace CyveTix.Tests
             Frame.Step();
         }
 
+        // The item goes into the inventory and a right click on its cell (the inventory is open)
+        // equips it.
+        public static ItemDrop.ItemData Wear(ItemDrop.ItemData item)
+        {
+            Me.GetInventory().AddItem(item);
+            PointAt(item.m_gridPos);
+            Click(KeyCode.Mouse1);
+            return item;
+        }
+
+        public static void Drop(ItemDrop.ItemData item)
+        {
+            Me.UnequipItem(item);
+            Me.GetInventory().RemoveItem(item);
+        }
+
         // A key or mouse button goes down and up in one frame.
         public static void Click(KeyCode key)
         {
