@@ -112,7 +112,7 @@ namespace CyveTix
         /// <summary>
         /// The bar width Place last used. The fill width is computed from it.
         /// </summary>
-        private static float _barW = 100f;
+        private static float _barW = BaseBarWidth;
         private static float _placedTrack = float.NaN;
         private static float _placedPlate = float.NaN;
 
@@ -300,7 +300,7 @@ namespace CyveTix
         {
             // Cards under the food gauge draw at three quarters of the configured scale, so 1.2
             // becomes 0.9. Every other mode uses the configured scale unchanged.
-            return mode == XpBarAnchor.UnderFoodBar ? DefaultPlateOpacity : 1f;
+            return mode == XpBarAnchor.UnderFoodBar ? 0.75f : 1f;
         }
 
         /// <summary>
@@ -473,9 +473,9 @@ namespace CyveTix
                 Digits(CharacterExtras.XpText(_dataCurrent), white)
                 + (compact ? "/" : " / ")
                 + Digits(CharacterExtras.XpText(_dataRequired), white);
-            // BaseBarWidth is 100, so this is the fraction as a whole percent: 0.437 reads 44%.
+            // The fraction as a whole percent: 0.437 reads 44%.
             string percentText =
-                Digits(Mathf.RoundToInt(fraction * BaseBarWidth).ToString(), white)
+                Digits(Mathf.RoundToInt(fraction * 100f).ToString(), white)
                 + "%";
 
             // The key also carries scale, compact and mode. A change in any of them re-pushes the
@@ -555,9 +555,8 @@ namespace CyveTix
             // The overlay stretches from zero to the right edge, so the bevel
             // tracks the fraction. Skipped while within a tenth of a pixel.
             float target = Mathf.Max(0f, _barW - 2f) * fraction;
-            // DataInterval doubles as a 0.1 px tolerance here. NaN, set on every rebuild and every
-            // scale change, forces a write.
-            if (float.IsNaN(_placedFill) || Mathf.Abs(target - _placedFill) > DataInterval)
+            // NaN, set on every rebuild and every scale change, forces a write.
+            if (float.IsNaN(_placedFill) || Mathf.Abs(target - _placedFill) > 0.1f)
             {
                 // The height loses the top and bottom rim. x = 1 starts the fill inside the left
                 // rim, and the left-middle pivot set in Ensure makes it grow rightward only.
@@ -929,7 +928,7 @@ namespace CyveTix
             // Full layout at scale 1: rowH 18 and amountH 12 give barCenterY = 18 * 0.25 + 6 =
             // 10.5 and numbersY = 10.5 - 9 - 9 = -7.5. The card then runs from 19.5 down to -16.5,
             // 36 px tall.
-            float barCenterY = compact ? 0f : rowH * DefaultTrackOpacity + amountH * 0.5f;
+            float barCenterY = compact ? 0f : rowH * 0.25f + amountH * 0.5f;
             float numbersY = compact ? 0f : barCenterY - rowH * 0.5f - numbersTotal * 0.5f;
 
             // Alignment pads resolved by position in compact: inline labels no
@@ -947,9 +946,7 @@ namespace CyveTix
             // The bar's y is relative to the top plate's centre. In the full layout textCenterY
             // equals barCenterY, so both layouts put the bar barOuterOffset below that centre. At
             // scale 1 that is -(18 - 6) * 0.5 + 1 = -5 px.
-            float buttomCenter = compact ? barOuterOffset : barOuterOffset + barCenterY - textCenterY;
-
-            float barY = buttomCenter;
+            float barY = compact ? barOuterOffset : barOuterOffset + barCenterY - textCenterY;
             // Label and bar x values are relative to the top plate's centre. That centre sits at
             // cardW / 2 from the root point, so -cardW / 2 is the card's left edge.
             float barX = -cardW * 0.5f + PadX + levelWidth + gap + barW * 0.5f;
@@ -1072,8 +1069,7 @@ namespace CyveTix
             rt.sizeDelta = Vector2.zero;
             _root.localScale = Vector3.one;
 
-            const string version = "1.5.81";
-            Debug.Log("[TalmeVik HUD Layout] XP bar built, v" + version);
+            Debug.Log("[TalmeVik HUD Layout] XP bar built, v" + CyveTixPlugin.Version);
 
             // Two plates, the food gauge's own split: the top card takes the
             // level with the progress and a tight numbers pad, the bottom
@@ -1304,9 +1300,8 @@ namespace CyveTix
                 }
 
                 float fraction = CoverFraction(ScreenRect(graphic.rectTransform, worldCamera), barScreen);
-                // At least 75% of the plate's screen area must be covered. DefaultPlateOpacity
-                // supplies the 0.75.
-                if (fraction < DefaultPlateOpacity)
+                // At least 75% of the plate's screen area must be covered.
+                if (fraction < 0.75f)
                 {
                     continue;
                 }
@@ -1711,9 +1706,9 @@ namespace CyveTix
                 return;
             }
 
-            System.Type roots = _hotbarField.FieldType;
-            _frameActions = AccessTools.Field(roots, "FrameActions");
-            _frameQuiver = AccessTools.Field(roots, "FrameQuiver");
+            System.Type hotbarType = _hotbarField.FieldType;
+            _frameActions = AccessTools.Field(hotbarType, "FrameActions");
+            _frameQuiver = AccessTools.Field(hotbarType, "FrameQuiver");
         }
 
         private static void Hide()

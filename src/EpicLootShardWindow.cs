@@ -201,7 +201,7 @@ namespace CyveTix
         {
             Player player = Player.m_localPlayer;
             if (player == null) return false;
-            GameObject hovered = ((Humanoid)player).GetHoverObject();
+            GameObject hovered = player.GetHoverObject();
             // Interactable covers chests, torches, and pieces that open GUIs
             if (hovered != null && hovered.GetComponentInParent<Interactable>() != null) return true;
             return player.GetHoverCreature() != null;
@@ -639,10 +639,10 @@ namespace CyveTix
         private static void LayoutTitleBar()
         {
             if (_title == null || _windowRt == null) return;
-            // 48 is the icon left edge plus its size plus the gap (12 + 28 + 8). Without a sprite
-            // the text starts at the icon's edge.
-            float textLeft = _icon != null && _icon.sprite != null ? 48f : IconLeft;
-            RectTransform titleRt = ((TMP_Text)_title).rectTransform;
+            // With a sprite the text starts past the icon and its gap (12 + 28 + 8 = 48). Without
+            // one it starts at the icon's edge.
+            float textLeft = _icon != null && _icon.sprite != null ? IconLeft + IconSize + IconGap : IconLeft;
+            RectTransform titleRt = _title.rectTransform;
             titleRt.anchorMin = new Vector2(0f, 1f);
             titleRt.anchorMax = new Vector2(1f, 1f);
             titleRt.pivot = new Vector2(0f, 1f);
@@ -650,20 +650,20 @@ namespace CyveTix
             // A negative width with stretch anchors insets the text from both sides, leaving room
             // for the icon and the close button.
             titleRt.sizeDelta = new Vector2(-(textLeft + TitleRightPad), TitleHeight);
-            ((TMP_Text)_title).alignment = TextAlignmentOptions.MidlineLeft;
-            ((TMP_Text)_title).enableWordWrapping = false;
-            ((TMP_Text)_title).overflowMode = TextOverflowModes.Ellipsis;
+            _title.alignment = TextAlignmentOptions.MidlineLeft;
+            _title.enableWordWrapping = false;
+            _title.overflowMode = TextOverflowModes.Ellipsis;
             if (_hint != null)
             {
-                RectTransform hintRt = ((TMP_Text)_hint).rectTransform;
+                RectTransform hintRt = _hint.rectTransform;
                 hintRt.anchorMin = new Vector2(0f, 1f);
                 hintRt.anchorMax = new Vector2(1f, 1f);
                 hintRt.pivot = new Vector2(0f, 1f);
                 hintRt.anchoredPosition = new Vector2(textLeft, -HintTop);
                 hintRt.sizeDelta = new Vector2(-(textLeft + TitleRightPad), HintHeight);
-                ((TMP_Text)_hint).alignment = TextAlignmentOptions.MidlineLeft;
-                ((TMP_Text)_hint).enableWordWrapping = false;
-                ((TMP_Text)_hint).overflowMode = TextOverflowModes.Ellipsis;
+                _hint.alignment = TextAlignmentOptions.MidlineLeft;
+                _hint.enableWordWrapping = false;
+                _hint.overflowMode = TextOverflowModes.Ellipsis;
             }
             if (_icon != null)
             {
@@ -1056,7 +1056,7 @@ namespace CyveTix
         {
             float titleW = PreferredWidth(_title);
             float hintW = PreferredWidth(_hint);
-            float left = _icon != null && _icon.sprite != null ? 48f : IconLeft;
+            float left = _icon != null && _icon.sprite != null ? IconLeft + IconSize + IconGap : IconLeft;
             float textW = Mathf.Max(titleW, hintW);
             // Empty text contributes nothing, so the minimum width rules.
             if (textW <= 0f) return 0f;
@@ -1065,17 +1065,17 @@ namespace CyveTix
 
         private static float PreferredWidth(TextMeshProUGUI text)
         {
-            if (text == null || string.IsNullOrEmpty(((TMP_Text)text).text)) return 0f;
+            if (text == null || string.IsNullOrEmpty(text.text)) return 0f;
             try
             {
-                ((TMP_Text)text).ForceMeshUpdate();
-                float w = ((TMP_Text)text).preferredWidth;
+                text.ForceMeshUpdate();
+                float w = text.preferredWidth;
                 // A width outside 0 to 4000 is treated as unreliable and an estimate is used. For
                 // example, 20 characters at size 18 gives 20 * 18 * 0.62 = 223.2.
                 if (w > 0f && w < 4000f) return w;
             }
             catch (Exception) { }
-            return Mathf.Min(3600f, ((TMP_Text)text).text.Length * ((TMP_Text)text).fontSize * 0.62f);
+            return Mathf.Min(3600f, text.text.Length * text.fontSize * 0.62f);
         }
 
         private static void RemoveSocketsButton()

@@ -45,7 +45,7 @@ internal static class StatsSteamPortrait
 
             // The two zeros are out parameters. Invoke writes the width and height back into this
             // array.
-            object[] sizeArgs = { (int)handle, 0u, 0u };
+            object[] sizeArgs = { handle, 0u, 0u };
             if (!(bool)_getImageSize.Invoke(null, sizeArgs))
             {
                 return false;

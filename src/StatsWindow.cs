@@ -63,7 +63,7 @@ namespace CyveTix
         private static bool _dragging;
         private static Vector2 _dragOffset;
 
-        // The registered SeneaL.API.CharacterTab instance, kept so Patch A can
+        // The registered SeneaL.API.CharacterTab instance, kept so AfterTabsLayout can
         // recognise this tab in TabsView.Layout's _order list.
         private static object _tab;
 
@@ -83,7 +83,7 @@ namespace CyveTix
                 harmony.Patch(tabsLayout, postfix: new HarmonyMethod(typeof(StatsWindow), nameof(AfterTabsLayout)));
         }
 
-        // Patch A: after TabsView.Layout has built its _order list, move the
+        // After TabsView.Layout has built its _order list, move the
         // Stats tab's slot to the end so it lands last.
         private static void AfterTabsLayout(object __instance)
         {
@@ -127,9 +127,9 @@ namespace CyveTix
 
         private static bool Enabled()
         {
-            var plugin = CyveTixPlugin.StatsTab;
+            var entry = CyveTixPlugin.StatsTab;
             // A missing config entry counts as disabled.
-            return plugin != null && plugin.Value;
+            return entry != null && entry.Value;
         }
 
         // Guarded against re-registration (_registered): may be called from both
@@ -166,7 +166,7 @@ namespace CyveTix
             try
             {
                 // Args: mod key, tab id, title provider, open callback
-                _tab = addMethod.Invoke(null, new object[] { "pelsavex.CyveTix", TabId, title, open });
+                _tab = addMethod.Invoke(null, new object[] { CyveTixPlugin.GUID, TabId, title, open });
             }
             catch (Exception e)
             {
@@ -1417,7 +1417,7 @@ namespace CyveTix
 
             // Defaults to 2 when PassivePowers' maximumBossPowers cannot be read. A readable value
             // is clamped to 1..7.
-            int maximum = Mathf.Clamp(2, 1, 7);
+            int maximum = 2;
             var maxField = PassiveMaxPowers != null ? PassiveMaxPowers.GetValue(null) as ConfigEntry<int> : null;
             if (maxField != null) maximum = Mathf.Clamp(maxField.Value, 1, 7);
             // The slot count never falls below the number of owned powers and never exceeds 7.
@@ -1492,8 +1492,7 @@ namespace CyveTix
                 if (all == null || !all.Contains(powerName)) return lines;
                 object boss = all[powerName];
                 if (boss == null) return lines;
-                object configsObject = Member(boss, "Configs");
-                var configs = configsObject as IEnumerable;
+                var configs = Member(boss, "Configs") as IEnumerable;
                 if (configs == null) return lines;
                 // Only "passive" is requested in this file. The type argument picks the config
                 // field and also builds the $powers_type_ localization key.
@@ -1660,8 +1659,8 @@ namespace CyveTix
         {
             if (_root == null) return;
             PlayerPrefs.SetString(PrefRect, Format(
-                (float)_root.anchoredPosition.x, (float)_root.anchoredPosition.y,
-                (float)_root.sizeDelta.x, (float)_root.sizeDelta.y));
+                _root.anchoredPosition.x, _root.anchoredPosition.y,
+                _root.sizeDelta.x, _root.sizeDelta.y));
             // PlayerPrefs are otherwise written to disk only on a normal quit. Saving here
             // persists each close or drag end at once.
             PlayerPrefs.Save();
