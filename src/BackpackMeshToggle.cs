@@ -75,34 +75,30 @@ namespace CyveTix
                 }
             }
 
-            Type visType = typeof(VisEquipment);
-            if (visType != null)
+            foreach (MethodInfo m in typeof(VisEquipment).GetMethods(
+                BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
             {
-                foreach (MethodInfo m in visType.GetMethods(
-                    BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
+                if (m.Name.StartsWith("Set", StringComparison.Ordinal) || m.Name.StartsWith("Attach", StringComparison.Ordinal))
                 {
-                    if (m.Name.StartsWith("Set", StringComparison.Ordinal) || m.Name.StartsWith("Attach", StringComparison.Ordinal))
-                    {
-                        if (m.Name.IndexOf("Shoulder", StringComparison.OrdinalIgnoreCase) >= 0
-                            || m.Name.IndexOf("Cape", StringComparison.OrdinalIgnoreCase) >= 0)
-                            Patch(harmony, m, "AfterVis", m.Name);
-                    }
+                    if (m.Name.IndexOf("Shoulder", StringComparison.OrdinalIgnoreCase) >= 0
+                        || m.Name.IndexOf("Cape", StringComparison.OrdinalIgnoreCase) >= 0)
+                        Patch(harmony, m, "AfterVis", m.Name);
                 }
             }
 
             Type bone = ModTypes.Find("AdventureBackpacks", "Vapok.Common.Tools.BoneReorder");
             Type ab = ModTypes.Find("AdventureBackpacks", "AdventureBackpacks.AdventureBackpacks")
                 ?? ModTypes.FindAny("AdventureBackpacks.AdventureBackpacks", "AdventureBackpacks.Plugin");
-            MethodInfo ab2 = ModTypes.DeclaredMethod(bone, "ApplyOnEquipmentChanged")
+            MethodInfo equipmentChanged = ModTypes.DeclaredMethod(bone, "ApplyOnEquipmentChanged")
                 ?? ModTypes.FirstMethod(ab, "ApplyOnEquipmentChanged");
-            if (ab2 == null)
+            if (equipmentChanged == null)
             {
                 // The missing hook is reported only when the backpack add-on's types are present.
                 if (ab != null || bone != null)
                     ModTypes.LogMissing("BackpackMeshToggle", "ApplyOnEquipmentChanged");
                 return;
             }
-            Patch(harmony, ab2, "AfterVis", ab2.DeclaringType.Name + ".ApplyOnEquipmentChanged");
+            Patch(harmony, equipmentChanged, "AfterVis", equipmentChanged.DeclaringType.Name + ".ApplyOnEquipmentChanged");
         }
 
         static void Patch(Harmony harmony, MethodInfo method, string postfix, string label)
@@ -304,7 +300,7 @@ namespace CyveTix
             _btn.pivot = new Vector2(0f, 0.5f);
             // The button is lowered by a quarter of the title's height. For example, a 24-high
             // title gives 6 units lower.
-            _btn.anchoredPosition = new Vector2(rightEdge + 6f, pos0.y - tr.sizeDelta.y * 0.25f);
+            _btn.anchoredPosition = new Vector2(rightEdge + Pad, pos0.y - tr.sizeDelta.y * 0.25f);
 
             Color shown = new Color(0.7f, 0.62f, 0.42f, 0.9f);
             Color hidden = new Color(0.48f, 0.45f, 0.38f, 0.75f);
@@ -550,10 +546,10 @@ namespace CyveTix
 
         static string EquippedBackpackPrefab(Player player)
         {
-            Inventory gui = player.GetInventory();
-            if (gui == null) return null;
+            Inventory inv = player.GetInventory();
+            if (inv == null) return null;
 
-            List<ItemDrop.ItemData> items = gui.GetAllItems();
+            List<ItemDrop.ItemData> items = inv.GetAllItems();
             for (int i = 0; i < items.Count; i++)
             {
                 ItemDrop.ItemData item = items[i];

@@ -88,7 +88,7 @@ namespace CyveTix
         private static TMP_FontAsset _asset;
         private static string _appliedName;
         private static float _appliedSize;
-        private static TMP_Text _loggedMissingFor;
+        private static TMP_Text _appliedText;
         private static double _nextScan;
         private static bool _missingWarned;
         private static bool _foundNamesLogged;
@@ -205,8 +205,8 @@ namespace CyveTix
             bool wantName = !string.IsNullOrEmpty(name);
 
             // Only reapply when something changed, or a new chat text was created (fresh
-            // m_output has no record, which _loggedMissingFor tracks alongside size).
-            if (string.Equals(_appliedName ?? string.Empty, name, StringComparison.OrdinalIgnoreCase) && _appliedSize == size && _loggedMissingFor == chat.m_output)
+            // m_output has no record, which _appliedText tracks alongside size).
+            if (string.Equals(_appliedName ?? string.Empty, name, StringComparison.OrdinalIgnoreCase) && _appliedSize == size && _appliedText == chat.m_output)
             {
                 return;
             }
@@ -235,14 +235,14 @@ namespace CyveTix
                 Apply(chat.m_output, null, false, size);
                 _appliedName = name;
                 _appliedSize = size;
-                _loggedMissingFor = chat.m_output;
+                _appliedText = chat.m_output;
                 return;
             }
 
             Apply(chat.m_output, asset, wantName, size);
             _appliedName = name;
             _appliedSize = size;
-            _loggedMissingFor = chat.m_output;
+            _appliedText = chat.m_output;
         }
 
         private static void Apply(TMP_Text text, TMP_FontAsset asset, bool wantName, float size)
@@ -268,9 +268,9 @@ namespace CyveTix
             }
             catch (Exception)
             {
-                if (_loggedMissingFor != text)
+                if (_appliedText != text)
                 {
-                    _loggedMissingFor = text;
+                    _appliedText = text;
                     Debug.LogWarning("[CyveTix] Could not set the chat font on the chat text.");
                 }
             }

@@ -105,7 +105,7 @@ internal static class ChatShoutText
             // Only ToUpper calls whose result goes straight into a store are swapped. The instance
             // call takes the string from the stack and returns a string, so the static
             // KeepTypedCase(string) leaves the stack unchanged.
-            if (inst.opcode == OpCodes.Callvirt && (object)inst.operand == (object)ownToUpper && StoresResult(list, i))
+            if (inst.opcode == OpCodes.Callvirt && inst.operand == (object)ownToUpper && StoresResult(list, i))
             {
                 inst.opcode = OpCodes.Call;
                 inst.operand = keepTyped;
@@ -115,14 +115,14 @@ internal static class ChatShoutText
             // Color.yellow and Color.white are static getters with no arguments, so static
             // no-argument replacements keep the stack shape. Every read of them in a patched
             // method is replaced, whatever it colours.
-            if (yellow != null && (inst.opcode == OpCodes.Call || inst.opcode == OpCodes.Callvirt) && (object)inst.operand == (object)yellow)
+            if (yellow != null && (inst.opcode == OpCodes.Call || inst.opcode == OpCodes.Callvirt) && inst.operand == (object)yellow)
             {
                 inst.opcode = OpCodes.Call;
                 inst.operand = shoutColor;
                 continue;
             }
 
-            if (white != null && (inst.opcode == OpCodes.Call || inst.opcode == OpCodes.Callvirt) && (object)inst.operand == (object)white)
+            if (white != null && (inst.opcode == OpCodes.Call || inst.opcode == OpCodes.Callvirt) && inst.operand == (object)white)
             {
                 inst.opcode = OpCodes.Call;
                 inst.operand = sayColor;

@@ -176,8 +176,8 @@ namespace CyveTix
         {
             if (!_bound) return;
             // The panel is hidden while HideChat is on and shown again once it is off.
-            RectTransform shown = GetPanel();
-            if (shown != null && _hidden != Hidden()) { shown.gameObject.SetActive(_hidden); _hidden = !_hidden; }
+            RectTransform panel = GetPanel();
+            if (panel != null && _hidden != Hidden()) { panel.gameObject.SetActive(_hidden); _hidden = !_hidden; }
             if (Hidden()) return;
 
             if (!UserOn())
@@ -612,8 +612,7 @@ namespace CyveTix
             }
 
             // As a sibling of the panel it adopts the skin scale. Under the panel it would shrink it again.
-            Transform panelParent = panel.parent;
-            _clip.SetParent(panelParent, false);
+            _clip.SetParent(panel.parent, false);
             _clip.anchorMin = panel.anchorMin;
             _clip.anchorMax = panel.anchorMax;
             _clip.pivot = panel.pivot;
@@ -822,29 +821,28 @@ namespace CyveTix
             bool sane = size.x >= MinEdge && size.y >= MinEdge;
 
             // Give the log back to the skin's own window before dropping ours.
-            Chat earlyChat = Chat.instance;
-            Transform window = earlyChat != null ? earlyChat.m_chatWindow : null;
-            if (earlyChat != null && earlyChat.m_output != null && window != null
-                && earlyChat.m_output.rectTransform.parent != window)
+            Chat chat = Chat.instance;
+            Transform window = chat != null ? chat.m_chatWindow : null;
+            if (chat != null && chat.m_output != null && window != null
+                && chat.m_output.rectTransform.parent != window)
             {
-                earlyChat.m_output.rectTransform.SetParent(window, true);
+                chat.m_output.rectTransform.SetParent(window, true);
             }
 
-            if (earlyChat != null && earlyChat.m_input != null
-                && earlyChat.m_input.transform is RectTransform input)
+            if (chat != null && chat.m_input != null
+                && chat.m_input.transform is RectTransform input)
             {
                 if (window != null && input.parent != window) input.SetParent(window, true);
             }
 
             // ReleaseClip restores the saved layout. DropClip then clears any clip object
             // ReleaseClip did not reach.
-            if (earlyChat != null && earlyChat.m_output != null) ReleaseClip(earlyChat.m_output);
-            DropClip(earlyChat);
+            if (chat != null && chat.m_output != null) ReleaseClip(chat.m_output);
+            DropClip(chat);
 
             ClearFitCache();
 
             // Available skin API, if present.
-            Chat chat = earlyChat;
             if (chat != null && _detach != null && _attach != null)
             {
                 try

@@ -15,8 +15,8 @@ namespace CyveTix
         {
             var viewType = AccessTools.TypeByName("SeneaLUI.Hud.VitalsView");
             // Null when the type or its Player overload is absent; nothing is patched then.
-            var toggle = viewType == null ? null : AccessTools.Method(viewType, "Tick", new[] { typeof(Player) });
-            if (toggle == null)
+            var tick = viewType == null ? null : AccessTools.Method(viewType, "Tick", new[] { typeof(Player) });
+            if (tick == null)
             {
                 Debug.LogWarning("[TalmeVik HUD Layout] VitalsView.Tick not found; health bar height cap is off.");
                 return;
@@ -24,7 +24,7 @@ namespace CyveTix
             // Set before patching, because Patch runs the transpiler at once and the emitted calls
             // use this field.
             _clamp = AccessTools.Method(typeof(HealthBarCap), nameof(ClampHeight));
-            harmony.Patch(toggle, transpiler: new HarmonyMethod(typeof(HealthBarCap), nameof(TranspileTick)));
+            harmony.Patch(tick, transpiler: new HarmonyMethod(typeof(HealthBarCap), nameof(TranspileTick)));
         }
 
         // Without a preference, or with one below 40, the height passes through unchanged.
@@ -44,7 +44,7 @@ namespace CyveTix
             int extra = 0;
             for (int i = 0; i < code.Count; i++)
             {
-                if (IsLengthLocalStore(code, i))
+                if (IsHeightLocalStore(code, i))
                 {
                     var local = code[i].operand;
                     yield return code[i];
@@ -71,13 +71,13 @@ namespace CyveTix
         }
 
         // A local store followed by a static field load and a read of the Thick field.
-        private static bool IsLengthLocalStore(List<CodeInstruction> code, int i)
+        private static bool IsHeightLocalStore(List<CodeInstruction> code, int i)
         {
             // Keeps both lookahead reads in range; only the short-form Stloc_S is matched.
             if (i + 2 >= code.Count || code[i].opcode != OpCodes.Stloc_S) return false;
-            var barPessimist = code[i + 1];
+            var style = code[i + 1];
             var thick = code[i + 2];
-            return barPessimist.opcode == OpCodes.Ldsfld
+            return style.opcode == OpCodes.Ldsfld
                 && thick.opcode == OpCodes.Ldfld
                 && (thick.operand as FieldInfo) != null
                 && ((FieldInfo)thick.operand).Name == "Thick";

@@ -46,8 +46,7 @@ namespace CyveTix
         }
 
         // The second count last written to each slot's label.
-        private static readonly System.Collections.Generic.Dictionary<object, int> Shown
-            = new System.Collections.Generic.Dictionary<object, int>();
+        private static readonly Dictionary<object, int> Shown = new Dictionary<object, int>();
 
         private static void Paint(object slot, SEMan seman)
         {

@@ -202,15 +202,15 @@ namespace CyveTix
             // hidden.
             Color tint = new Color(0.70f, 0.62f, 0.42f, 0.90f);
             Color off = new Color(0.48f, 0.45f, 0.38f, 0.75f);
-            Color txt = new Color(0.55f, 0.48f, 0.34f, 0.82f);
-            Color ioff = new Color(0.42f, 0.40f, 0.34f, 0.70f);
+            Color capOn = new Color(0.55f, 0.48f, 0.34f, 0.82f);
+            Color capOff = new Color(0.42f, 0.40f, 0.34f, 0.70f);
             if (_icon != null) _icon.color = Shown() ? tint : off;
             if (_caption != null)
             {
                 string want = Shown() ? "Hide Quiver" : "Show Quiver";
                 // Assign only on change so the text is not re-laid out on every tick.
                 if (_caption.text != want) _caption.text = want;
-                _caption.color = Shown() ? txt : ioff;
+                _caption.color = Shown() ? capOn : capOff;
                 if (title.font != null)
                 {
                     // Borrow the title's font and material so the caption matches it.
@@ -357,17 +357,17 @@ namespace CyveTix
             // BetterArchery.BetterArchery.QuiverGO and the QuiverInstances collection
             // (BetterArchery.Patches first). When neither resolves, only the name-match
             // fallback applies.
-            Type baT = ModTypes.Find("BetterArchery", "BetterArchery.BetterArchery")
+            Type baType = ModTypes.Find("BetterArchery", "BetterArchery.BetterArchery")
                        ?? ModTypes.FindAny("BetterArchery.BetterArchery");
-            Type baP = ModTypes.Find("BetterArchery", "BetterArchery.Patches")
+            Type patchesType = ModTypes.Find("BetterArchery", "BetterArchery.Patches")
                        ?? ModTypes.FindAny("BetterArchery.Patches");
-            if (baT != null)
-                _baGo = ModTypes.FirstField(baT, "QuiverGO", "QuiverInstance");
-            _baInstances = ModTypes.FirstField(baP, "QuiverInstances")
-                           ?? ModTypes.FirstField(baT, "QuiverInstances", "QuiverInstance");
+            if (baType != null)
+                _baGo = ModTypes.FirstField(baType, "QuiverGO", "QuiverInstance");
+            _baInstances = ModTypes.FirstField(patchesType, "QuiverInstances")
+                           ?? ModTypes.FirstField(baType, "QuiverInstances", "QuiverInstance");
             // Logged only when BetterArchery is present but neither field resolves; without
             // BetterArchery nothing is logged.
-            if (_baGo == null && _baInstances == null && baT != null)
+            if (_baGo == null && _baInstances == null && baType != null)
                 ModTypes.LogMissing("QuiverMeshToggle", "QuiverGO / QuiverInstances");
         }
 

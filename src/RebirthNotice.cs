@@ -35,13 +35,13 @@ namespace CyveTix
             harmony.Patch(execute, postfix: new HarmonyMethod(typeof(RebirthNotice), nameof(Remember)));
             harmony.Patch(confirm, postfix: new HarmonyMethod(typeof(RebirthNotice), nameof(AfterRebirth)));
 
-            Type pflow = ModTypes.Find("SkillsReworked", "SkillsReworked.Systems.Prestige.PrestigeFlow");
-            MethodInfo pexec = pflow == null ? null : AccessTools.Method(pflow, "Execute");
-            MethodInfo pcon = AccessTools.Method(ctrl, "OnPrestigeConfirm");
-            if (pexec != null && pcon != null)
+            Type prestigeFlow = ModTypes.Find("SkillsReworked", "SkillsReworked.Systems.Prestige.PrestigeFlow");
+            MethodInfo prestigeExecute = prestigeFlow == null ? null : AccessTools.Method(prestigeFlow, "Execute");
+            MethodInfo prestigeConfirm = AccessTools.Method(ctrl, "OnPrestigeConfirm");
+            if (prestigeExecute != null && prestigeConfirm != null)
             {
-                harmony.Patch(pexec, postfix: new HarmonyMethod(typeof(RebirthNotice), nameof(Remember)));
-                harmony.Patch(pcon, postfix: new HarmonyMethod(typeof(RebirthNotice), nameof(AfterPrestige)));
+                harmony.Patch(prestigeExecute, postfix: new HarmonyMethod(typeof(RebirthNotice), nameof(Remember)));
+                harmony.Patch(prestigeConfirm, postfix: new HarmonyMethod(typeof(RebirthNotice), nameof(AfterPrestige)));
             }
         }
 

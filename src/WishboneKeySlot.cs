@@ -69,9 +69,9 @@ namespace CyveTix
             MethodInfo queueEq = AccessTools.DeclaredMethod(typeof(Player), "QueueEquipAction");
             if (queueEq != null)
                 harmony.Patch(queueEq, prefix: new HarmonyMethod(typeof(WishboneKeySlot), nameof(BeforeQueue)));
-            MethodInfo queueAny = AccessTools.DeclaredMethod(typeof(Player), "QueueUnequipAction");
-            if (queueAny != null)
-                harmony.Patch(queueAny, prefix: new HarmonyMethod(typeof(WishboneKeySlot), nameof(BeforeQueue)));
+            MethodInfo queueUnequip = AccessTools.DeclaredMethod(typeof(Player), "QueueUnequipAction");
+            if (queueUnequip != null)
+                harmony.Patch(queueUnequip, prefix: new HarmonyMethod(typeof(WishboneKeySlot), nameof(BeforeQueue)));
             // Switching the option on moves the wishbone at once rather than waiting for the next
             // equip attempt.
             if (CyveTixPlugin.WishboneInKeySlot != null)
@@ -317,8 +317,7 @@ namespace CyveTix
         {
             if (_dragGo == null || gui == null)
                 return false;
-            object o = _dragGo.GetValue(gui);
-            UnityEngine.Object go = o as UnityEngine.Object;
+            UnityEngine.Object go = _dragGo.GetValue(gui) as UnityEngine.Object;
             // The Unity bool conversion also treats a destroyed drag object as absent, which a
             // plain null check would not.
             return go != null && (bool)go;
