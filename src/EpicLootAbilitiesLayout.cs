@@ -54,7 +54,6 @@ namespace CyveTix
                 if (power == null) continue;
 
                 var powerMin = HudLayout.EdgeX(power, true);
-                var powerMax = HudLayout.EdgeX(power, false);
                 var powerCenterY = (HudLayout.EdgeY(power, true) + HudLayout.EdgeY(power, false)) * 0.5f;
                 var dx = nextMin - powerMin;
                 var dy = centerY - powerCenterY;

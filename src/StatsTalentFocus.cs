@@ -171,9 +171,9 @@ internal static class StatsTalentFocus
 
     private static IEnumerable Enumerate(object collection)
     {
-        if (collection is IEnumerable modern)
+        if (collection is IEnumerable enumerable)
         {
-            return modern;
+            return enumerable;
         }
 
         // A registry value that is null or not enumerable is treated as empty.
@@ -195,19 +195,19 @@ internal static class StatsTalentFocus
             return false;
         }
 
-        Type progression = ModTypes.Find("TalentTree", "Core.TalentRuntimeService");
+        Type runtimeService = ModTypes.Find("TalentTree", "Core.TalentRuntimeService");
         Type registry = ModTypes.Find("TalentTree", "Core.TalentRegistry");
         Type sectors = ModTypes.Find("TalentTree", "Core.SectorRegistry");
         Type budget = ModTypes.Find("TalentTree", "Core.TalentPointBudgetService");
         Type state = ModTypes.Find("TalentTree", "Core.TalentState");
         Type definition = ModTypes.Find("TalentTree", "Core.TalentDefinition");
         // SectorRegistry is optional: without it, sectors are named by their ids.
-        if (progression == null || registry == null || budget == null || state == null || definition == null)
+        if (runtimeService == null || registry == null || budget == null || state == null || definition == null)
         {
             return false;
         }
 
-        _getRuntime = AccessTools.Method(progression, "Get", new[] { typeof(Player) });
+        _getRuntime = AccessTools.Method(runtimeService, "Get", new[] { typeof(Player) });
         _registryAll = AccessTools.Property(registry, "All");
         _sectorAll = sectors != null ? AccessTools.Property(sectors, "All") : null;
         _costFor = AccessTools.Method(budget, "CostFor");

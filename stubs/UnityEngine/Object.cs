@@ -73,8 +73,8 @@ namespace UnityEngine
             }
             foreach (var child in original.transform.Children.ToArray())
             {
-                GameObject cc = Copy(child.gameObject, copy.transform);
-                cc.SetActive(child.gameObject.activeSelf);
+                GameObject childCopy = Copy(child.gameObject, copy.transform);
+                childCopy.SetActive(child.gameObject.activeSelf);
             }
             return copy;
         }

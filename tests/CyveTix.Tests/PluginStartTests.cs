@@ -10,14 +10,14 @@ namespace CyveTix.Tests
     [Collection("Plugin")]
     public class PluginStartTests
     {
-        private readonly PluginFixture _f;
-        public PluginStartTests(PluginFixture f) { _f = f; }
+        private readonly PluginFixture _fixture;
+        public PluginStartTests(PluginFixture fixture) { _fixture = fixture; }
 
         [Fact]
         public void StartOwnsItsSettings()
         {
             Assert.True(Chainloader.PluginInfos.ContainsKey(CyveTixPlugin.GUID));
-            string text = File.ReadAllText(_f.CfgPath);
+            string text = File.ReadAllText(_fixture.CfgPath);
             Assert.Contains("[Chat]", text);
             Assert.Contains("ChatFontSize = 16", text);
             Assert.Contains("ShowSlotXpBarAnchor = RightOfSlots", text);

@@ -63,9 +63,9 @@ namespace CyveTix.Tests
 
         private sealed class Undo : IDisposable
         {
-            private readonly Action _a;
-            public Undo(Action a) { _a = a; }
-            public void Dispose() => _a();
+            private readonly Action _restore;
+            public Undo(Action restore) { _restore = restore; }
+            public void Dispose() => _restore();
         }
     }
 }
