@@ -660,13 +660,7 @@ namespace CyveTix
                 return shift;
             }
 
-            Hud hud = Hud.instance;
-            if (hud == null || hud.m_rootObject == null)
-            {
-                return null;
-            }
-
-            Transform root = hud.m_rootObject.transform.Find("SeneaLUI_Hud");
+            RectTransform root = HudLayout.UiRoot;
             if (root == null)
             {
                 return null;
@@ -678,18 +672,12 @@ namespace CyveTix
             }
 
             // Any mode other than RightOfSlots and UnderFoodBar is parented to the HUD root.
-            return root as RectTransform;
+            return root;
         }
 
         private static bool FoodActive()
         {
-            Hud hud = Hud.instance;
-            if (hud == null || hud.m_rootObject == null)
-            {
-                return false;
-            }
-
-            Transform root = hud.m_rootObject.transform.Find("SeneaLUI_Hud");
+            Transform root = HudLayout.UiRoot;
             Transform food = root != null ? root.Find("Food/fx/vitals/food") : null;
             return food != null && food.gameObject.activeInHierarchy;
         }
@@ -738,10 +726,7 @@ namespace CyveTix
 
             if (mode == XpBarAnchor.UnderFoodBar)
             {
-                Hud hud = Hud.instance;
-                Transform root = hud != null && hud.m_rootObject != null
-                    ? hud.m_rootObject.transform.Find("SeneaLUI_Hud")
-                    : null;
+                Transform root = HudLayout.UiRoot;
                 Transform food = root != null ? root.Find("Food/fx/vitals/food") : null;
 
                 if (food == null)
